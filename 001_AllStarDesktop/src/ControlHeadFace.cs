@@ -720,7 +720,7 @@ internal sealed class ControlHeadFace : SkinFace
 
         // The colour is written on every call. It turns the whole status line red only in the
         // Failed session state.
-        SubLine.Foreground = s.State == SessionState.Failed ? LcdRed : LcdText;
+        SubLine.Foreground = s.State == SessionState.ErrorState ? LcdRed : LcdText;
 
         if (LevelLine.Text != s.LevelText)
         {
@@ -1335,7 +1335,7 @@ internal sealed class ControlHeadFace : SkinFace
                 sub.ToolTip = line;
             }
 
-            sub.Foreground = s.State == SessionState.Failed ? LcdRed : LcdText;
+            sub.Foreground = s.State == SessionState.ErrorState ? LcdRed : LcdText;
         }
 
         /// <summary>

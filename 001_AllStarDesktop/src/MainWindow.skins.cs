@@ -421,31 +421,31 @@ public partial class MainWindow
         string recent = string.Join("\n", Enumerable.Range(Math.Max(0, count - 3), Math.Min(3, count))
             .Select(i => LogList.Items[i]?.ToString() ?? ""));
 
-        // The clock shows hours, minutes and seconds since connectedSince (3725 s reads 01:02:05);
-        // PedalReady holds when the footer dot is the Pal.Green instance.
+        // LinkedFor shows hours, minutes and seconds since connectedSince (3725 s reads 01:02:05);
+        // Footswitch holds when the footer dot is the Pal.Green instance.
         f.Show(new FaceState(
-            Type: typeWord,
+            ModeTag: typeWord,
             Connected: connected,
             State: st,
-            Display: nodeLabel,
-            Node: nodeText,
-            NodeLine: linked,
-            Status: DateTime.Now < statusFlashUntil ? statusFlash : StatusText.Text,   // the Status button's summary, for a while
+            BigName: nodeLabel,
+            BigNode: nodeText,
+            Route: linked,
+            StatusLine: DateTime.Now < statusFlashUntil ? statusFlash : StatusText.Text,   // the Status button's summary, for a while
             Rtt: connected && session.RttMs >= 0 ? $"RTT {session.RttMs} ms" : "",
-            Clock: connected ? ((connectedSince is { } since ? DateTime.Now - since : TimeSpan.Zero) is { } up
+            LinkedFor: connected ? ((connectedSince is { } since ? DateTime.Now - since : TimeSpan.Zero) is { } up
                 ? $"{(int)up.TotalHours:00}:{up.Minutes:00}:{up.Seconds:00}" : "") : "",
-            NodeMode: connected && session.IsNodeMode,
+            Registered: connected && session.IsNodeMode,
             FullDuplex: settings.FullDuplex,
-            PedalReady: PedalDot.Fill == Pal.Green,
+            Footswitch: PedalDot.Fill == Pal.Green,
             MonitorOnly: connected && session.MonitorOnly,
             Keyed: session.Keyed,
-            Level: LevelText.Text,
-            RecentLog: recent,
-            LinksCaption: connected ? session.LinkedSummary : "",
-            Nodes: nodes,
-            MoreNodes: links.Count - nodes.Count,
-            Favorites: Memories().Select(x => (x.Label.Trim(), x.Node.Trim())).ToList(),
-            AmiLinked: linked));
+            LevelText: LevelText.Text,
+            LogTail: recent,
+            LinkedSummary: connected ? session.LinkedSummary : "",
+            LinkedLines: nodes,
+            LinkedCount: links.Count - nodes.Count,
+            Memories: Memories().Select(x => (x.Label.Trim(), x.Node.Trim())).ToList(),
+            ActiveNode: linked));
 
         var profile = ProfileBox.SelectedItem as NodeProfile;
         // AppAuth labels the actions CONNECT and DISCONNECT, anything else LINK and UNLINK; the

@@ -617,9 +617,9 @@ public partial class MainWindow : System.Windows.Window
         // With no port chosen, Setup opens on that tab instead of starting the display.
         if (settings.CydPort.Trim().Length == 0)
         {
-            System.Windows.MessageBox.Show(this, "Pick the CYD's COM port first. Setup will open on the Spectrum & CYD tab.",
+            System.Windows.MessageBox.Show(this, "Pick the CYD's COM port first. Setup will open on the Display tab.",
                 "AllStar Desktop");
-            OpenSetup("Spectrum & CYD");
+            OpenSetup("Display");
             return;
         }
         settings.CydEnabled = true;
@@ -1968,18 +1968,18 @@ public partial class MainWindow : System.Windows.Window
 
         switch (action)
         {
-            case ScheduleAction.Skip:
+            case ScheduleAction.Wait:
                 return false;   // in the lead window: next second tries again
-            case ScheduleAction.NoProfile:
+            case ScheduleAction.SkipNoProfile:
                 Skip("no node profile to connect with. Pick one in Setup > Recording."); return true;
-            case ScheduleAction.KeyedProfile:
+            case ScheduleAction.SkipIaxProfile:
                 Skip($"\"{profile?.Name}\" is an IAX user profile on one node, and the schedule won't add a link to it (your node would pass the net on to everything it's linked to). Pick a node-mode or AppAuth profile in Setup > Recording."); return true;
-            case ScheduleAction.KeyedBusy:
+            case ScheduleAction.SkipBusy:
                 Skip(session.CallsAnyNode ? $"you're connected to {there}. (Setup > Recording can switch over for scheduled nets instead.)"
                     : "you're connected through an IAX profile, and the schedule never adds a link to your node."); return true;
             // Not connected: connect to the net's node; node-mode profiles join monitor-only so
             // nothing can be transmitted.
-            case ScheduleAction.ConnectMissing:
+            case ScheduleAction.Connect:
                 session.Log($"Scheduled recording: {s.Name}, {start:h:mm tt} for {s.Minutes} min. Connecting to {node} with \"{profile!.Name}\"" + (profile.IsNodeMode ? " in monitor-only (nothing can be transmitted)." : "."));
                 await ConnectProfileAsync(profile, node, monitorOnly: profile.IsNodeMode);
                 // Only a successful connect counts as the scheduler's own, to be undone at the
@@ -1998,7 +1998,7 @@ public partial class MainWindow : System.Windows.Window
                 await ConnectProfileAsync(use, node, monitorOnly: use.IsNodeMode);   // also re-targets when we're on the net's node under another profile
                 if (!session.Connected) session.Log($"Scheduled recording of {s.Name}: could not connect to {node}. Recording anyway, in case the link comes back.");
                 break;
-            default:   // AlreadyThere
+            default:   // RecordHere
                 session.Log($"Scheduled recording: {s.Name}, already on node {node}.");
                 break;
         }

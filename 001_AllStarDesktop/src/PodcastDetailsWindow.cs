@@ -111,7 +111,7 @@ internal sealed class PodcastDetailsWindow : Window
         if (!Uri.TryCreate(addr, UriKind.Absolute, out Uri? uri) || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
         {
             error.Text = "Enter a web address starting with https:// (the folder you'll upload to).";
-            Announcer.Say(this, error.Text, assertive: true);
+            Announcer.Say(this, error.Text, important: true);
             urlBox.Focus();
             return;
         }

@@ -22,8 +22,8 @@ public sealed class AppSettings
 {
     public List<NodeProfile> Profiles { get; set; } = new();
     public string? LastProfile { get; set; }
-    public string? PlaybackDevice { get; set; }
-    public string? MicDevice { get; set; }
+    public string? PlaybackDevice { get; set; } = "";
+    public string? MicDevice { get; set; } = "";
     public double Volume { get; set; } = 1.0;
     public double MicGain { get; set; } = 1.0;  // digital trim on top of the level control, 1.0 = unity
 

@@ -1,0 +1,6 @@
+namespace IaxTest;
+
+public static class OnAirTips
+{
+    public static IReadOnlyList<string> Points { get; } = [];
+}

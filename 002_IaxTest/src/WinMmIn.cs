@@ -1,0 +1,6 @@
+namespace IaxTest;
+
+public sealed class WinMmIn
+{
+    public static IReadOnlyList<string> ListDevices() => throw new NotImplementedException();
+}

@@ -1,0 +1,6 @@
+namespace IaxTest;
+
+public sealed class WinMmOut
+{
+    public static IReadOnlyList<string> ListDevices() => throw new NotImplementedException();
+}

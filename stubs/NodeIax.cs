@@ -1,0 +1,7 @@
+namespace Stubs;
+
+public sealed class NodeIax : IDisposable
+{
+    public static NodeIax Start(Func<string, string, string> opt) => throw new NotImplementedException();
+    public void Dispose() { }
+}

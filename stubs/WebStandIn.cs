@@ -1,0 +1,7 @@
+namespace Stubs;
+
+public sealed class WebStandIn : IDisposable
+{
+    public static WebStandIn Start(Func<string, string, string> opt) => throw new NotImplementedException();
+    public void Dispose() { }
+}
