@@ -22,4 +22,7 @@ public sealed partial class Session
     public (string Hub, int Count, bool Cut)? BigHubCheck(AppSettings s) => throw new NotImplementedException();
     public static List<string> SplitLinks(string? raw) => throw new NotImplementedException();
     public static Task<string> TestAmiAsync(string host, int port, string user, string secret, string node) => throw new NotImplementedException();
+
+    private partial Task AmiStartAsync(NodeProfile p) => Task.CompletedTask;
+    private partial void AmiStop() { }
 }

@@ -31,5 +31,5 @@ public sealed partial class Session
 
     public string SpectrumSource { get; set; } = DafSpectrum.FromDownlink;
     public bool SpectrumIsMic { get; private set; }
-    public (double[] Smoothed, double[] Raw) CurrentSpectrum => throw new NotImplementedException();
+    public (double[] Smoothed, double[] Raw) CurrentSpectrum => (new double[160], new double[160]);
 }

@@ -64,4 +64,12 @@ public sealed partial class Session
     public void Beep() => throw new NotImplementedException();
     public void Tones(params (int Hz, int Ms)[] seq) => throw new NotImplementedException();
     public Task SendDtmfAsync(string digits, string method) => throw new NotImplementedException();
+
+    // Hooks that the other parts implement and this file calls.
+    /// <summary>After an iax profile's call is up, when the profile has an AMI user: log in to Host:AmiPort.</summary>
+    private partial Task AmiStartAsync(NodeProfile p);
+    /// <summary>On hang-up and on a drop: log off the AMI and clear the link lists.</summary>
+    private partial void AmiStop();
+    /// <summary>A text frame the called node sent (app_rpt's link lists among them).</summary>
+    partial void OnNodeText(string text);
 }
