@@ -154,8 +154,8 @@ namespace IaxTest
                     tags[id] = System.Text.Encoding.Unicode.GetString(file, b + 3, n - 3);
                 else if (id == "APIC")                       // a picture: size, not bytes
                     tags[id] = $"{n} bytes";
-                else if (id == "COMM")
-                    tags[id] = System.Text.Encoding.Unicode.GetString(file, b + 8, n - 8);
+                else if (id == "COMM")                       // past the encoding, language, empty description and the text's BOM
+                    tags[id] = System.Text.Encoding.Unicode.GetString(file, b + 10, n - 10);
                 // Each frame is 10 header bytes plus n body bytes, so this moves to the next
                 // frame's header.
                 o = b + n;
