@@ -109,7 +109,7 @@ public partial class SetupWindow : Window
         // call nodes) falls back to the first item, so saving then stores "".
         ScheduleProfileBox.SelectedItem = ScheduleProfileBox.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(i => (string)i.Tag == r.ScheduleProfile) ?? ScheduleProfileBox.Items[0];
-        // WhenBusyBox has a single "skip" item, so any other saved value falls back to it.
+        // WhenBusyBox has a "skip" and a "switch" item; any other saved value falls back to "skip".
         WhenBusyBox.SelectedItem = WhenBusyBox.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(i => (string)i.Tag == r.WhenBusy) ?? WhenBusyBox.Items[0];
         // The profile picker's choices: the no-profile row, every profile that calls a node, and any name a row
@@ -846,8 +846,7 @@ public partial class SetupWindow : Window
                 using var http = new HttpWtHttp(Session.ClientName.Replace(" ", "") + "/"
                                                 + Session.ClientVersion + " (Windows)", 10000);
                 var auth = new WtAuth(http, clientId, notes.Add, null,
-                                      "https://api.allstarlink.org/v1/appauth/request",
-                                      "https://www.allstarlink.org/portal");
+                                      Session.AppAuthRequestUrl, Session.AppAuthPortalUrl);
                 // The success message names the method the returned token reports, which is not
                 // necessarily the one picked in the box.
                 var token = auth.SignIn(callsign, password, node, auth.Order(method));
@@ -894,8 +893,7 @@ public partial class SetupWindow : Window
                 // and the socket is closed before it is registered.
                 using (var probe = new System.Net.Sockets.UdpClient(0))
                     port = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
-                var registrar = new NodeRegistrar(node, password, http, _ => { }, null,
-                                                  "https://register.allstarlink.org/");
+                var registrar = new NodeRegistrar(node, password, http, _ => { }, null, Session.RegisterUrl);
                 var result = registrar.Register(port, true);
                 // The registrar's message is shown with a tick or cross, depending on whether it
                 // registered.
