@@ -719,7 +719,7 @@ internal sealed class ControlHeadFace : SkinFace
         }
 
         // The colour is written on every call. It turns the whole status line red only in the
-        // Failed session state.
+        // ErrorState session state.
         SubLine.Foreground = s.State == SessionState.ErrorState ? LcdRed : LcdText;
 
         if (LevelLine.Text != s.LevelText)
