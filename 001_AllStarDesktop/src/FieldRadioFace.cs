@@ -4,7 +4,6 @@
  * (Spectrum, Volume, MicGain, LowCut, NodeEntry, Ptt and the three link keys). A monochrome LCD
  * shows each FaceState and the levels on LED bars; the channel rocker steps through the memories,
  * the memory keys pick one, and the keys and F-keys raise FaceAction values and keypad strings.
- * Version holds the model number the shell stamps in.
  */
 using System.Windows;
 using System.Windows.Automation;
@@ -36,7 +35,6 @@ internal class FieldRadioFace : SkinFace
     public override (string Key, string Value)[] WindowColors => Palette;
 
     /// <summary>The model number beside the brand; the shell writes the running version into it.</summary>
-    public readonly TextBlock Version = new() { FontFamily = Cond, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Amber };
     private readonly TextBlock mode = Lcd(13, ""), clock = Lcd(13, ""), name, node = Lcd(22, ""), status = Lcd(13, ""),
         channel = Lcd(13, "CH --"), rxDb = Lcd(13, "--"), micDb = Lcd(13, "--"), pttLabel, pttTime;
     private readonly LedMeter rx = Meter(), mic = Meter();
@@ -154,10 +152,8 @@ internal class FieldRadioFace : SkinFace
                 Rubber("LINKS", size, "All links", "F8", () => Raise(FaceAction.AllLinks)),
                 Rubber("SETUP", size, "Setup", "F6", () => Raise(FaceAction.Setup)),
             }));
-            // The brand with the model number, the LCD, and the PTT bar under it.
+            // The brand, the LCD, and the PTT bar under it.
             var brand = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-            DockPanel.SetDock(Version, Dock.Right);
-            brand.Children.Add(Version);
             brand.Children.Add(new TextBlock { Text = "ALLSTAR  FIELD", FontFamily = Cond, FontSize = 19, FontWeight = FontWeights.Bold, Foreground = Print });
             DockPanel.SetDock(brand, Dock.Top);
             DockPanel.SetDock(Ptt, Dock.Bottom);

@@ -195,10 +195,8 @@ public partial class MainWindow
     {
         // Skins.Build makes the face; everything after is wiring.
         var f = Skins.Build(id, mini);
-        // Stamp the running version into the control head's and the walkie face's own model number.
-        string model = "D-" + typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
-        if (f is ControlHeadFace cf) cf.Version.Text = model;
-        else if (f is FieldRadioFace wf) wf.Version.Text = model;
+        // Stamp the running version into the walkie face's own model number.
+        if (f is ControlHeadFace cf) cf.Version.Text = "D-" + typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
 
         // The live controls the classic screen has: the face's dials ride the same sliders.
         Mirror(f.Volume, VolumeSlider);
