@@ -2,6 +2,17 @@
  * Push-to-talk: the inputs (the GUI button, F12, the footswitch), the rules that refuse keying,
  * the TX timeout, the report after each transmission, the level check, the mic test and the
  * spectrum.
+ * Keying core: the audio loop in Session.cs asks WantKey() for each processed mic frame. When the
+ * answer changes it sends IAX2's radio key or unkey control frame, sets Keyed and calls OnKeyStart
+ * or OnKeyEnd; while keyed every frame goes out as µ-law, to RecordTap.Tx and to OnTxFrame. The
+ * hooks below all run on the audio thread:
+ *   OnMicFrame(frame, limited)  each processed mic frame (gain, low cut, limiter; before µ-law),
+ *                               keyed or not; limited = the limiter acted in it
+ *   OnKeyStart()                keying started (logs "TX  >>> keyed")
+ *   OnTxFrame(frame)            each frame sent while keyed
+ *   OnKeyEnd()                  keying ended (logs "TX  <<< unkeyed")
+ *   OnRxFrame(frame, heard)     every 20 ms while connected or retrying: the received frame before
+ *                               volume, or silence (heard = false)
  */
 namespace IaxTest;
 
@@ -16,7 +27,25 @@ public sealed partial class Session
 
     public PttInputs Ptt { get; } = new();
     public bool Keyed { get; private set; }
-    public double KeyedSeconds => throw new NotImplementedException();
+    public double KeyedSeconds => Keyed ? (Environment.TickCount64 - keyedAtMs) / 1000.0 : 0;
+    long keyedAtMs;
+
+    /// <summary>The keying decision, asked for each processed mic frame.</summary>
+    bool WantKey() => Ptt.GuiDown && Connected && !MonitorOnly;
+
+    void OnMicFrame(short[] frame, bool limited) { }
+
+    void OnKeyStart()
+    {
+        keyedAtMs = Environment.TickCount64;
+        Log("TX  >>> keyed");
+    }
+
+    void OnTxFrame(short[] frame) { }
+
+    void OnKeyEnd() => Log("TX  <<< unkeyed");
+
+    void OnRxFrame(short[] frame, bool heard) { }
     public bool PttPressed { get; private set; }
 
     public double? LastTxRmsDb { get; private set; }
