@@ -3,7 +3,7 @@
  * to the node's challenge, ACCEPT and ANSWER, then voice, keying, DTMF and text, a PING and a
  * LAGRQ every two seconds whose echoed timestamps give the round-trip time, and how the call
  * ended (kind, reason, the causes the node gave). The session's receive loop hands it every frame
- * for its call number. A call that hears nothing for 15 seconds counts as dropped.
+ * for its call number. An answered call that hears nothing for 15 seconds counts as dropped.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -107,6 +107,7 @@ internal sealed class IaxCall
 
     void Tick()
     {
+        if (IsEnded) return;
         if (Environment.TickCount64 - Interlocked.Read(ref lastHeard) > 15000)
         {
             End(EndKind.Ended, "The node stopped answering");

@@ -11,8 +11,8 @@
  *   OnKeyStart()                keying started (logs "TX  >>> keyed")
  *   OnTxFrame(frame)            each frame sent while keyed
  *   OnKeyEnd()                  keying ended (logs "TX  <<< unkeyed")
- *   OnRxFrame(frame, heard)     every 20 ms while connected or retrying: the received frame before
- *                               volume, or silence (heard = false)
+ *   OnRxFrame(frame, heard)     every 20 ms from connect to hang-up (connecting and retrying too):
+ *                               the received frame before volume, or silence (heard = false)
  */
 namespace IaxTest;
 

@@ -214,6 +214,7 @@ public sealed partial class Session
             if (speakerGiven == null) speaker?.Dispose();
             if (micGiven == null) mic?.Dispose();
             (speaker, mic) = (null, null);
+            (RxDb, MicDb, RxActive) = (-90, -90, false);
             Interlocked.CompareExchange(ref life, null, cts);
             first.TrySetResult();
         }
@@ -238,7 +239,7 @@ public sealed partial class Session
         var c = new IaxCall(udp!, new IPEndPoint(ip, plan.Port), Interlocked.Increment(ref nextCallNumber) % 0x7FFF + 1,
             plan.User, plan.Secret, plan.CallerId, plan.Called);
         c.Voice = OnNetworkVoice;
-        c.Text = t => { Log("Text from the node: " + t); OnNodeText(t); };
+        c.Text = t => OnNodeText(t);
         callerIdInUse = plan.CallerId;
         call = c;
         Log($"Calling node {plan.Called} at {plan.Host}:{plan.Port} as {plan.User}.");
@@ -250,7 +251,7 @@ public sealed partial class Session
             return c;
         }
         up();
-        if (p.AmiUser.Length > 0)
+        if (!p.CallsAnyNode && p.AmiUser.Length > 0)
         {
             try { await AmiStartAsync(p); }
             catch (Exception e) { Log("AMI: login failed: " + e.Message); }
@@ -311,7 +312,8 @@ public sealed partial class Session
         return sum > 0 ? Math.Max(-90, 10 * Math.Log10(sum / f.Length / (32768.0 * 32768.0))) : -90;
     }
 
-    /// <summary>Every 20 ms by the clock a received frame (or silence) goes out; mic frames are
+    /// <summary>Every 20 ms by the clock a received frame (or silence) goes out, written 40 ms
+    /// ahead so the loudspeaker never runs dry between coarse timer wake-ups; mic frames are
     /// processed as the device delivers them.</summary>
     void AudioLoop(CancellationToken ct)
     {
@@ -326,7 +328,7 @@ public sealed partial class Session
             while (!ct.IsCancellationRequested)
             {
                 while (mic?.Read(buf) == true) MicFrame(buf);
-                for (; ticks * 20 <= clock.ElapsedMilliseconds; ticks++) RxTick();
+                for (; ticks * 20 <= clock.ElapsedMilliseconds + 40; ticks++) RxTick();
                 Thread.Sleep(5);
             }
         }

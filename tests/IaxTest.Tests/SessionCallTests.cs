@@ -86,12 +86,13 @@ public sealed class SessionCallTests : IDisposable
         var log = string.Join("\n", s.LogLines);
         Assert.Contains("TX  >>> keyed", log);
         Assert.Contains("TX  <<< unkeyed", log);
-        Assert.InRange(recorder.TxLength.TotalSeconds, 0.9, 1.3);
-        // The tone comes back from the parrot for about as long as it was sent, near its level
-        // (µ-law and the limiter aside).
+        int sent = (int)(recorder.TxLength.TotalMilliseconds / 20);
+        Assert.True(sent >= 45, $"{sent} frames sent");
+        // The tone comes back from the parrot for as long as it was sent; the recording holds it
+        // twice, as sent and as heard back.
         int Loud(string wav) => WavFile.Read(wav, out _).Chunk(160).Count(f => f.Max(v => Math.Abs((int)v)) > 4000);
-        Assert.InRange(Loud(speakerWav), 40, 70);
-        Assert.InRange(Loud(netWav), 85, 140);   // sent and heard back
+        Assert.InRange(Loud(speakerWav), sent - 5, sent + 2);
+        Assert.InRange(Loud(netWav), 2 * sent - 10, 2 * sent + 4);
     }
 
     [Fact]
