@@ -2,7 +2,14 @@
  * STAND-IN for an AllStar node's IAX2 port, on 127.0.0.1 only. It takes calls to its node number
  * from the user it was given, challenges them with MD5 and checks the answer (REJECT with a cause
  * when it is wrong), accepts and answers, and then works like a parrot: the voice a caller sends
- * between the radio key and unkey control frames is played back to that caller after the unkey.
+ * between the radio key and unkey control frames is played back to that caller after the unkey,
+ * and passed on at once to every other call, as a node does between its links.
+ * With --web (the web services stand-in's address, e.g. http://127.0.0.1:8080/) it also takes
+ * App Authentication calls: a username that is not its user is a callsign, and the MD5 secret is
+ * the token the web stand-in last gave that callsign for this node (its GET token/<callsign>).
+ * And node-mode links: a username of digits is the linking node's number, and the link is accepted
+ * without a challenge when it comes from the IP:port the registry recorded for that node (its
+ * GET lookup/<node>).
  * It answers PING and LAGRQ, ACKs what it receives, and prints and keeps (Heard) the DTMF digits
  * and text frames. Tests and other stand-ins can send text to every caller and drop the calls.
  */
@@ -11,6 +18,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using IaxTest;
 
 namespace Stubs;
@@ -21,19 +29,21 @@ public sealed class NodeIax : IDisposable
     {
         public IaxLink Link => link;
         public string User => user;
-        public string Challenge = "";
+        public string Challenge = "", Secret = "";
         public bool Answered, Keyed;
         public List<byte[]> Recorded = [];
     }
 
     readonly UdpClient udp;
-    readonly string node;
+    readonly string node, web;
+    readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(2) };
     readonly ConcurrentDictionary<(IPEndPoint, int), Caller> calls = new();
     readonly CancellationTokenSource stop = new();
     int nextCall;
 
-    NodeIax(int port, string user, string secret, string node)
+    NodeIax(int port, string user, string secret, string node, string web)
     {
+        this.web = web;
         udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
         Port = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
         this.node = node;
@@ -43,7 +53,7 @@ public sealed class NodeIax : IDisposable
     }
 
     public static NodeIax Start(Func<string, string, string> opt) =>
-        new(int.Parse(opt("iax-port", "4569")), opt("user", "iaxrpt"), opt("secret", ""), opt("node", "2000"));
+        new(int.Parse(opt("iax-port", "4569")), opt("user", "iaxrpt"), opt("secret", ""), opt("node", "2000"), opt("web", ""));
 
     /// <summary>The bound UDP port.</summary>
     public int Port { get; }
@@ -94,7 +104,11 @@ public sealed class NodeIax : IDisposable
         calls.TryGetValue(key, out var c);
         if (!f.Full)
         {
-            if (c is { Keyed: true }) c.Recorded.Add(f.Data);
+            if (c is { Keyed: true })
+            {
+                c.Recorded.Add(f.Data);
+                Relay(c, f.Data);
+            }
             return;
         }
         if (f.Type == Iax2.Iax && f.Sub == Iax2.New)
@@ -105,10 +119,11 @@ public sealed class NodeIax : IDisposable
             link.Received(f);
             string user = ies.Text(Iax2.IeUsername) ?? "", called = ies.Text(Iax2.IeCalledNumber) ?? "";
             if (called != node) Reject(link, $"Node {called} is not here");
-            else if (SecretFor(user) == null) Reject(link, $"No such user: {user}");
+            else if (SecretFor(user) == null && user.Length > 0 && user.All(char.IsAsciiDigit)) LinkNode(link, key, user, from);
+            else if ((SecretFor(user) ?? TokenFor(user)) is not { } secret) Reject(link, $"No such user: {user}");
             else
             {
-                c = new Caller(link, user) { Challenge = Random.Shared.Next(100000000, 999999999).ToString() };
+                c = new Caller(link, user) { Challenge = Random.Shared.Next(100000000, 999999999).ToString(), Secret = secret };
                 calls[key] = c;
                 link.Send(Iax2.Iax, Iax2.AuthReq, new IaxIes().Add(Iax2.IeAuthMethods, Iax2.AuthMd5)
                     .Add(Iax2.IeChallenge, c.Challenge).Add(Iax2.IeUsername, user));
@@ -125,16 +140,13 @@ public sealed class NodeIax : IDisposable
                 case Iax2.Ping: c.Link.Send(Iax2.Iax, Iax2.Pong, null, f.Timestamp); return;
                 case Iax2.LagRq: c.Link.Send(Iax2.Iax, Iax2.LagRp, null, f.Timestamp); return;
                 case Iax2.AuthRep:
-                    if (IaxIes.Parse(f.Data).Text(Iax2.IeMd5Result) != Iax2.Md5Answer(c.Challenge, SecretFor(c.User) ?? ""))
+                    if (IaxIes.Parse(f.Data).Text(Iax2.IeMd5Result) != Iax2.Md5Answer(c.Challenge, c.Secret))
                     {
                         calls.TryRemove(key, out _);
                         Reject(c.Link, "Authentication failed");
                         return;
                     }
-                    c.Link.Send(Iax2.Iax, Iax2.Accept, new IaxIes().Add(Iax2.IeFormat, Iax2.FormatUlaw));
-                    c.Link.Send(Iax2.Control, Iax2.Answer);
-                    c.Answered = true;
-                    Console.WriteLine($"node: answered {c.User} from {from}");
+                    Answer(c, from);
                     return;
             }
             c.Link.Ack(f);
@@ -157,10 +169,62 @@ public sealed class NodeIax : IDisposable
             _ = ParrotAsync(c, c.Recorded);
             c.Recorded = [];
         }
-        else if (f.Type == Iax2.Voice && c.Keyed) c.Recorded.Add(f.Data);
+        else if (f.Type == Iax2.Voice && c.Keyed)
+        {
+            c.Recorded.Add(f.Data);
+            Relay(c, f.Data);
+        }
         else if (f.Type is Iax2.DtmfBegin or Iax2.DtmfEnd)
             Hear((f.Type == Iax2.DtmfBegin ? "DTMF begin " : "DTMF ") + (char)f.Sub);
         else if (f.Type == Iax2.Text) Hear("TEXT " + f.TextData);
+    }
+
+    void Answer(Caller c, IPEndPoint from)
+    {
+        c.Link.Send(Iax2.Iax, Iax2.Accept, new IaxIes().Add(Iax2.IeFormat, Iax2.FormatUlaw));
+        c.Link.Send(Iax2.Control, Iax2.Answer);
+        c.Answered = true;
+        Console.WriteLine($"node: answered {c.User} from {from}");
+    }
+
+    /// <summary>A node-mode link, taken when it comes from where the registry says that node is.</summary>
+    void LinkNode(IaxLink link, (IPEndPoint, int) key, string linking, IPEndPoint from)
+    {
+        var at = AskWeb("lookup/" + linking);
+        if (at is not { } a || Field(a, "host") != from.Address.ToString() || Field(a, "port") != from.Port.ToString())
+        {
+            Reject(link, $"Node {linking} is not registered from {from}");
+            return;
+        }
+        var c = new Caller(link, linking);
+        calls[key] = c;
+        Answer(c, from);
+    }
+
+    /// <summary>The token the web stand-in last gave this callsign, when it was for this node.</summary>
+    string? TokenFor(string callsign) =>
+        AskWeb("token/" + Uri.EscapeDataString(callsign)) is { } t && Field(t, "node") == node ? Field(t, "token") : null;
+
+    /// <summary>A GET of the web stand-in; null without --web, when it can't be reached or says no.</summary>
+    JsonElement? AskWeb(string path)
+    {
+        if (web.Length == 0) return null;
+        try
+        {
+            using var answer = http.Send(new HttpRequestMessage(HttpMethod.Get, web + path));
+            return answer.IsSuccessStatusCode ? JsonDocument.Parse(answer.Content.ReadAsStream()).RootElement.Clone() : null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException) { return null; }
+    }
+
+    static string Field(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) ? v.ValueKind == JsonValueKind.String ? v.GetString()! : v.GetRawText() : "";
+
+    /// <summary>Passes a talker's voice on at once to every other answered call.</summary>
+    void Relay(Caller talker, byte[] ulaw)
+    {
+        foreach (var o in calls.Values)
+            if (o != talker && o.Answered) o.Link.SendVoice(ulaw);
     }
 
     void Hear(string what)
@@ -193,5 +257,6 @@ public sealed class NodeIax : IDisposable
     {
         stop.Cancel();
         udp.Dispose();
+        http.Dispose();
     }
 }

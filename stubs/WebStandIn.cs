@@ -10,6 +10,9 @@
  *        came from with the port sent; another address gets 409 unless it asks to take over.
  *   GET  /lookup/<node>: a registered node's recorded address; any other node is the node stand-in,
  *        at --node-host and --node-port.
+ *   GET  /token/<callsign>: for the node stand-in (NodeIax) only, which checks a token call with it:
+ *        200 {"token":"<text>","node":"2000"}, the last token given to the callsign and the node it
+ *        was asked for (only the device holding the sign-in has a valid token), or 404 {"error":...}.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -25,8 +28,7 @@ public sealed class WebStandIn : IDisposable
     readonly string callsign, password, node, nodePassword, nodeHost;
     readonly int nodePort;
     readonly object gate = new();
-    readonly Dictionary<string, string> holders = new(StringComparer.OrdinalIgnoreCase);   // callsign -> client id
-    readonly Dictionary<string, (string Callsign, string Node, string ClientId)> tokens = [];
+    readonly Dictionary<string, (string ClientId, string Token, string Node)> signedIn = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, string> registered = [];                                     // node -> "ip:port"
 
     public int Port { get; }
@@ -42,7 +44,7 @@ public sealed class WebStandIn : IDisposable
         listener = new TcpListener(IPAddress.Loopback, int.Parse(opt("port", "0")));
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        Console.WriteLine($"web: http://127.0.0.1:{Port}/ (sign-in appauth/request and portal, register, lookup/<node>)");
+        Console.WriteLine($"web: http://127.0.0.1:{Port}/ (sign-in appauth/request and portal, register, lookup/<node>, token/<callsign>)");
         _ = AcceptAsync();
     }
 
@@ -55,22 +57,22 @@ public sealed class WebStandIn : IDisposable
             TcpClient client;
             try { client = await listener.AcceptTcpClientAsync(); }
             catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { return; }
-            _ = Task.Run(() => Serve(client));
+            _ = ServeAsync(client);
         }
     }
 
-    void Serve(TcpClient client)
+    async Task ServeAsync(TcpClient client)
     {
         using (client)
             try
             {
                 var stream = client.GetStream();
                 var head = new List<byte>();
+                var one = new byte[1];
                 while (head.Count < 4 || head[^4] != '\r' || head[^3] != '\n' || head[^2] != '\r' || head[^1] != '\n')
                 {
-                    int b = stream.ReadByte();
-                    if (b < 0) return;
-                    head.Add((byte)b);
+                    if (await stream.ReadAsync(one) == 0) return;
+                    head.Add(one[0]);
                 }
                 string[] lines = Encoding.ASCII.GetString(head.ToArray()).Split("\r\n");
                 string[] request = lines[0].Split(' ');
@@ -78,15 +80,15 @@ public sealed class WebStandIn : IDisposable
                                   .Where(h => h.Length == 2 && h[0].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
                                   .Select(h => int.Parse(h[1])).FirstOrDefault();
                 var body = new byte[length];
-                stream.ReadExactly(body);
+                await stream.ReadExactlyAsync(body);
                 var query = length > 0 ? JsonDocument.Parse(body).RootElement : default;
                 string from = ((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString();
                 var (status, answer) = Answer(request[0], request[1], query, from);
                 Console.WriteLine($"web: {request[0]} {request[1]} -> {status}");
                 byte[] json = JsonSerializer.SerializeToUtf8Bytes(answer);
-                stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {(HttpStatusCode)status}\r\nContent-Type: application/json\r\n"
-                                                     + $"Content-Length: {json.Length}\r\nConnection: close\r\n\r\n"));
-                stream.Write(json);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {(HttpStatusCode)status}\r\n"
+                    + $"Content-Type: application/json\r\nContent-Length: {json.Length}\r\nConnection: close\r\n\r\n"));
+                await stream.WriteAsync(json);
             }
             catch (Exception ex) when (ex is IOException or JsonException or FormatException or IndexOutOfRangeException) { }
     }
@@ -103,12 +105,17 @@ public sealed class WebStandIn : IDisposable
                 if (!Text("callsign").Equals(callsign, StringComparison.OrdinalIgnoreCase) || Text("password") != password)
                     return (401, new { error = "The callsign or password is wrong." });
                 string clientId = Text("clientId");
-                if (holders.TryGetValue(callsign, out var holder) && holder != clientId && !takeOver)
+                if (signedIn.TryGetValue(callsign, out var holder) && holder.ClientId != clientId && !takeOver)
                     return (409, new { error = $"Another device is signed in as {callsign}." });
-                holders[callsign] = clientId;
                 string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                tokens[token] = (callsign, Text("node"), clientId);
+                signedIn[callsign] = (clientId, token, Text("node"));
                 return (200, new { token });
+            }
+            if (verb == "GET" && path.StartsWith("/token/"))
+            {
+                if (!signedIn.TryGetValue(path["/token/".Length..], out var held))
+                    return (404, new { error = $"{path["/token/".Length..]} is not signed in." });
+                return (200, new { token = held.Token, node = held.Node });
             }
             if (verb == "POST" && path == "/register")
             {

@@ -2,7 +2,12 @@
  * Where each call goes: PlanCallAsync turns the profile (and the node typed, for the profiles that
  * call any node) into one IAX2 call's parameters and its retry plan. It runs before every attempt,
  * retries included, with the connection's IAX2 socket already bound (IaxLocalPort). IAX user
- * profiles call their own node directly; App Authentication and node mode are not written yet.
+ * profiles call their own node directly. The two that call any node ask the AllStarLink services
+ * first (each at its settable address, AppAuthRequestUrl and the others): App Authentication signs
+ * the callsign in (WtAuth) and calls as the callsign with the token as the secret; node mode
+ * registers this PC as the profile's node on the IAX2 socket's port (NodeRegistrar) and calls as
+ * that node number, with the node password as the secret. Both then look up the called node's
+ * address (NodeLookup). A monitor-only link is the same call; the session keeps PTT off for it.
  */
 namespace IaxTest;
 
@@ -16,13 +21,42 @@ public sealed partial class Session
     string callProblem = "";
 
     /// <summary>The call for this profile, or null with callProblem set.</summary>
-    private Task<CallPlan?> PlanCallAsync(NodeProfile p, AppSettings s, string? target, bool monitorOnly)
+    private async Task<CallPlan?> PlanCallAsync(NodeProfile p, AppSettings s, string? target, bool monitorOnly)
     {
-        if (p.IsNodeMode || p.IsAppAuth)
+        if (!p.CallsAnyNode)
+            return new CallPlan(p.Host, p.Port, p.User, p.Secret, p.CallerId, p.Node, ReconnectPlan.OwnNode);
+        string called = Target, what = p.IsNodeMode ? "Node mode" : "App Authentication";
+        try
         {
-            callProblem = (p.IsNodeMode ? "Node mode" : "App Authentication") + " is not available yet";
-            return Task.FromResult<CallPlan?>(null);
+            return await Task.Run(() =>
+            {
+                using var http = new HttpWtHttp(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", 10000);
+                string user, secret;
+                if (p.IsNodeMode)
+                {
+                    user = new string(p.Node.Where(char.IsAsciiDigit).ToArray());
+                    secret = p.Secret;
+                    var registered = new NodeRegistrar(user, secret, http, Log, ConfirmOtherDevice, RegisterUrl).Register(IaxLocalPort, true);
+                    if (!registered.Registered)
+                    {
+                        callProblem = $"{what}: {registered.Message.TrimEnd('.')}";
+                        return null;
+                    }
+                }
+                else
+                {
+                    user = p.CallerId.Trim().ToUpperInvariant();
+                    var auth = new WtAuth(http, s.ClientId, Log, ConfirmOtherDevice, AppAuthRequestUrl, AppAuthPortalUrl);
+                    secret = auth.SignIn(user, p.Secret, called, auth.Order(WtMethods.Parse(p.SignInMethod))).Token;
+                }
+                var (host, port) = NodeLookup.Find(http, NodeLookupUrl, called);
+                return new CallPlan(host, port, user, secret, p.CallerId, called, ReconnectPlan.PublicNode);
+            });
         }
-        return Task.FromResult<CallPlan?>(new CallPlan(p.Host, p.Port, p.User, p.Secret, p.CallerId, p.Node, ReconnectPlan.OwnNode));
+        catch (Exception e) when (e is WtAuthException or InvalidOperationException or HttpRequestException or OperationCanceledException)
+        {
+            callProblem = $"{what}: {e.Message.TrimEnd('.')}";
+            return null;
+        }
     }
 }
