@@ -1,7 +1,7 @@
 /*
  * Finds the IAX2 address of a node to call: one GET of the lookup URL with the node number added,
  * answered in plain JSON:
- *   200 {"host":"203.0.113.9","port":4569}
+ *   200 {"host":"<host or ip>","port":4569}
  *   anything else {"error":"<sentence>"}
  * A node the service doesn't know, or an answer without an address, throws an
  * InvalidOperationException with a sentence to show; network failures throw as HttpWtHttp's do.

@@ -3,14 +3,14 @@
  * node password) and takes IAX2 calls on a UDP port, so that other nodes and their links find it.
  * One exchange, plain JSON over HTTP:
  *   POST url {"node":"1999","password":"...","port":4570,"takeOver":false}
- *   200 {"address":"203.0.113.5:4570"}  registered; the address is the one the registry recorded
+ *   200 {"address":"<ip>:4570"}         registered; the address is the one the registry recorded
  *                                       (the IP it saw the request come from, and the port)
  *   409 {"error":"<sentence>"}          the node is registered from another address: the callback is
  *                                       asked, and only a yes sends it again with "takeOver":true
  *   anything else {"error":"<sentence>"}  refused
- * Register never throws: an unreachable registry is a result that isn't registered. With
- * checkAddress, a recorded port other than the one sent (a router rewrote it, so calls to it would
- * not arrive) also counts as not registered.
+ * A registry that can't be reached or doesn't answer in time gives a result that isn't registered,
+ * not an exception. With checkAddress, a recorded port other than the one sent (a router rewrote
+ * it, so calls to it would not arrive) also counts as not registered.
  */
 namespace IaxTest;
 
