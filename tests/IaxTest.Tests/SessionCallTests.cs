@@ -8,7 +8,7 @@ using Stubs;
 
 namespace IaxTest.Tests;
 
-[Collection("RecordTap")]
+[Collection("Shared state")]
 public sealed class SessionCallTests : IDisposable
 {
     readonly NodeIax node = NodeIax.Start((name, dflt) => name switch
