@@ -86,7 +86,6 @@ public sealed class CydSender : IDisposable
                 problem = $"{Port} stopped: {ex.Message}";
                 return;
             }
-            sent++;
             long now = clock.ElapsedMilliseconds;
             if (now - windowStart >= 1000)
             {
@@ -94,6 +93,7 @@ public sealed class CydSender : IDisposable
                 sent = 0;
                 windowStart = now;
             }
+            sent++;   // this frame opens the next window or counts in this one
             next += 1000 / FramesPerSecond;
             if (next < now) next = now;   // fell behind: don't send a burst to catch up
         }
