@@ -1,9 +1,9 @@
 /*
  * The CYD display (an ESP32 board with a screen) on a serial port. ListPorts names the serial
- * ports in order, numbers counted as numbers (COM3 before COM10), so the last is most likely the
- * USB plug. An instance opens one port and, on its own thread, sends a frame of the spectrum it
+ * ports, shorter names first and then alphabetically (COM3 before COM10), so the last is most
+ * likely the USB plug. An instance opens one port and, on its own thread, sends a frame of the spectrum it
  * reads from the function it was given FramesPerSecond times a second. Fps is the rate measured
- * over the last second; Problem says why the thread stopped when a write failed.
+ * over the last second; Problem says why sending stopped when a frame could not be made or sent.
  *
  * The frame (115200 baud, 8N1), 68 bytes:
  *   0xA5 0x5A  sync

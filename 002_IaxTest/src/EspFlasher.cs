@@ -15,7 +15,8 @@
  *    address), one FLASH_DATA per 1 KB block (its length, its sequence number, two zero words, the
  *    block padded with 0xFF), FLASH_END (stay in the loader), and a reset through RTS that starts
  *    the new firmware.
- * Failures throw an IOException whose message says what went wrong.
+ * Failures throw an exception whose message says what went wrong (a TimeoutException when the
+ * loader stops answering, an IOException when it refuses a command or never answers SYNC).
  */
 using System.Buffers.Binary;
 using System.IO.Ports;
