@@ -113,6 +113,7 @@ public sealed partial class Session
         SetMicGainDb(settings.MicGainDb);
         SetVolumeDb(settings.VolumeDb);
         SetLowCut(settings.LowCutHz);
+        TakePttSettings(settings, playIdx, micIdx);
         SetState(SessionState.Connecting, "Connecting");
         var cts = new CancellationTokenSource();
         life = cts;
@@ -289,7 +290,8 @@ public sealed partial class Session
     volatile bool audioRunning;
     double micGain = 1, volumeGain = 1;
     volatile int lowCutHz;
-    // Audio thread only: the high-pass biquad, the limiter's gain, the receive buffer state.
+    // Audio thread only (and the mic test, which runs while no connection does): the high-pass
+    // biquad, the limiter's gain, the receive buffer state.
     int appliedLowCut = -1;
     double b0, b1, b2, a1, a2, x1, x2, y1, y2, limiterGain = 1;
     bool rxPlaying;
@@ -299,10 +301,11 @@ public sealed partial class Session
     {
         CurrentGainDb = db;
         micGain = Math.Pow(10, db / 20);
+        levelsGiven = true;
     }
 
-    public void SetVolumeDb(double db) => volumeGain = Math.Pow(10, db / 20);   // -∞ mutes
-    public void SetLowCut(int hz) => lowCutHz = hz;
+    public void SetVolumeDb(double db) => (volumeGain, levelsGiven) = (Math.Pow(10, db / 20), true);   // -∞ mutes
+    public void SetLowCut(int hz) => (lowCutHz, levelsGiven) = (hz, true);
 
     /// <summary>RMS level of a frame in dBFS, floor -90.</summary>
     internal static double LevelDb(short[] f)
@@ -342,10 +345,25 @@ public sealed partial class Session
 
     void MicFrame(short[] raw)
     {
-        if (lowCutHz != appliedLowCut) SetHighPass(appliedLowCut = lowCutHz);
+        var x = ProcessMic(raw, micGain, lowCutHz, out bool limited);
+        MicDb = LevelDb(x);
+        OnMicFrame(x, limited);
+        bool want = WantKey();
+        if (want && !Keyed) KeyStart();
+        else if (!want && Keyed) KeyEnd();
+        if (!Keyed) return;
+        call?.SendVoice(Iax2.Encode(x));
+        RecordTap.Tx(x);
+        OnTxFrame(x);
+    }
+
+    /// <summary>The transmit path: gain <paramref name="g"/> (linear), the low cut and the limiter;
+    /// <paramref name="limited"/> tells whether the limiter acted.</summary>
+    short[] ProcessMic(short[] raw, double g, int lowCut, out bool limited)
+    {
+        if (lowCut != appliedLowCut) SetHighPass(appliedLowCut = lowCut);
         var x = new short[raw.Length];
-        bool limited = false;
-        double g = micGain;
+        limited = false;
         for (int i = 0; i < x.Length; i++)
         {
             double v = raw[i] * g;
@@ -365,15 +383,7 @@ public sealed partial class Session
             limiterGain += (1 - limiterGain) * 0.001;
             x[i] = (short)v;
         }
-        MicDb = LevelDb(x);
-        OnMicFrame(x, limited);
-        bool want = WantKey();
-        if (want && !Keyed) KeyStart();
-        else if (!want && Keyed) KeyEnd();
-        if (!Keyed) return;
-        call?.SendVoice(Iax2.Encode(x));
-        RecordTap.Tx(x);
-        OnTxFrame(x);
+        return x;
     }
 
     /// <summary>A 2nd-order Butterworth high-pass at <paramref name="hz"/> (0 = off).</summary>

@@ -64,7 +64,7 @@ public sealed class SessionCallTests : IDisposable
         var speaker = new WavLoudspeaker(speakerWav);
         var recorder = new NetRecorder(netWav, new RecordingInfo());
         var s = new Session(speaker, new WavMicrophone(micWav));
-        await s.ConnectAsync(Profile(), new AppSettings { LowCutHz = 0 }, -1, -1, null, false);
+        await s.ConnectAsync(Profile(), new AppSettings { LowCutHz = 0, MicTestDone = true }, -1, -1, null, false);
         RecordTap.Active = recorder;
         try
         {
