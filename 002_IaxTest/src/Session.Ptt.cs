@@ -53,7 +53,7 @@ public sealed partial class Session
     volatile bool levelsGiven;
 
     // Audio thread only.
-    long keyedAtMs, devicesPolledMs = long.MinValue;
+    long keyedAtMs, nextDevicePollMs;
     bool pressRefused, timedOut, timeoutWarned, lastFrameLimited, spectrumWasMic;
     SpeechLevel txLevel = new();
     IReadOnlyList<int> joysticks = [];
@@ -67,7 +67,7 @@ public sealed partial class Session
         (txTimeoutSeconds, hotkeyF12, blockWhenLinked, fullDuplex) = (s.TxTimeout, s.HotkeyF12, s.BlockWhenLinked, s.FullDuplex);
         (lockMicLevel, micLevelPercent, micDeviceName) = (s.LockMicLevel, s.MicLevelPercent, s.MicDevice ?? "");
         footswitchPin = Joystick.ReadPin(Path.Combine(AppSettings.Dir, "footswitch.cfg"));
-        devicesPolledMs = long.MinValue;
+        nextDevicePollMs = 0;
     }
 
     /// <summary>Any input held: the button, F12 when it is the hotkey, the footswitch. Every 2 s it
@@ -76,9 +76,9 @@ public sealed partial class Session
     {
         if (Ptt.GuiDown || hotkeyF12 && Hotkey.F12Down()) return true;
         if (!OperatingSystem.IsWindows()) return false;
-        if (Environment.TickCount64 - devicesPolledMs > 2000)
+        if (Environment.TickCount64 >= nextDevicePollMs)
         {
-            devicesPolledMs = Environment.TickCount64;
+            nextDevicePollMs = Environment.TickCount64 + 2000;
             joysticks = Joystick.Connected();
             if (lockMicLevel && WinMicLevel.Get(micDeviceName) is { } level && level.Percent != micLevelPercent)
                 WinMicLevel.Set(micDeviceName, micLevelPercent);
