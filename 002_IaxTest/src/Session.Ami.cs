@@ -39,21 +39,23 @@ public sealed partial class Session
 
     public Task AmiLinkAsync(string node, bool monitorOnly) => IlinkAsync(monitorOnly ? 2 : 3, node, monitorOnly ? "monitor" : "link");
     public Task AmiUnlinkAsync(string node) => IlinkAsync(1, node, "unlink");
-    public Task AmiUnlinkAllAsync() => IlinkAsync(6, "0", "unlink all");
+    public Task AmiUnlinkAllAsync() => IlinkAsync(6, "", "unlink all");
 
     async Task IlinkAsync(int n, string node, string what)
     {
         var c = ami;
-        if (c == null || !AmiReady) { Log($"AMI: {what} {node} failed: not logged in to the node's AMI."); return; }
-        if (node.Length == 0 || !node.All(char.IsDigit)) { Log($"AMI: {what} failed: \"{node}\" is not a node number."); return; }
-        string cmd = $"rpt cmd {amiNode} ilink {n} {node}";
+        what = (what + " " + node).Trim();
+        if (c == null || !AmiReady) { Log($"AMI: {what} failed: not logged in to the node's AMI."); return; }
+        if (n != 6 && (node.Length == 0 || !node.All(char.IsDigit))) { Log($"AMI: {what} failed: not a node number."); return; }
+        // app_rpt's "rpt cmd" takes an argument even for ilink 6, which ignores it.
+        string cmd = $"rpt cmd {amiNode} ilink {n} {(n == 6 ? "0" : node)}";
         try
         {
             string output = (await c.CommandAsync(cmd)).Trim();
             Log($"AMI: {cmd}" + (output.Length > 0 ? " → " + output : ""));
             await RefreshLinksAsync(c);
         }
-        catch (Exception ex) { Log($"AMI: {what} {node} failed: {ex.Message}"); }
+        catch (Exception ex) { Log($"AMI: {what} failed: {ex.Message}"); }
     }
 
     private partial async Task AmiStartAsync(NodeProfile p)
