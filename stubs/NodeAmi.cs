@@ -40,7 +40,7 @@ public sealed class NodeAmi : IDisposable
         var l = new TcpListener(IPAddress.Loopback, int.Parse(opt("ami-port", "5038")));
         l.Start();
         var ami = new NodeAmi(l, opt("ami-user", "admin"), opt("ami-secret", "secret"), opt("node", "2000"));
-        Console.WriteLine($"node {ami.node} AMI on 127.0.0.1:{ami.Port}, user {ami.user}");
+        Console.WriteLine($"node: AMI on 127.0.0.1:{ami.Port}, node {ami.node}, user {ami.user}");
         _ = ami.AcceptLoop();
         return ami;
     }
