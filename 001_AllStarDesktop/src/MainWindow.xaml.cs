@@ -1942,7 +1942,7 @@ public partial class MainWindow : System.Windows.Window
         // A non-calling connection counts as on the node when it is the profile's node, a direct
         // link or anywhere in the linked list.
         return session.Profile?.Node == node || session.DirectLinks.Any(l => l.Node == node)
-            || Session.SplitLinks(session.LinkedRaw).Contains(node);
+            || Session.SplitLinks(session.LinkedRaw).Any(l => Digits(l) == node);
     }
 
     /// <summary>Around a scheduled net's start: sorts out the connection and starts the recording.

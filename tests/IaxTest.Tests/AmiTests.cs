@@ -21,7 +21,6 @@ public sealed class AmiTests : IDisposable
         _ => dflt
     });
 
-    public AmiTests() => node.Ami.LinksChanged += node.Iax.SendTextToAll;
     public void Dispose() => node.Dispose();
 
     NodeProfile Profile(string amiUser = "admin", string amiSecret = "s3cret") => new()
