@@ -133,13 +133,9 @@ public sealed partial class Session
     /// <summary>The node has direct links, or the called node reports links other than this PC's node.</summary>
     bool NodeHasLinks()
     {
-        if (DirectLinks.Count > 0) return true;
-        if (!CallsAnyNode || LinkedRaw.Length == 0) return false;
-        string own = IsNodeMode ? Digits(Profile?.Node) : "";
-        return SplitLinks(LinkedRaw).Any(l => Digits(l) != own);
+        string own = IsNodeMode ? Profile?.Node.Trim() ?? "" : "";
+        return DirectLinks.Count > 0 || SplitLinks(LinkedRaw).Any(l => Digits(l) != own);
     }
-
-    static string Digits(string? s) => new((s ?? "").Where(char.IsAsciiDigit).ToArray());
 
     void OnMicFrame(short[] frame, bool limited)
     {

@@ -52,13 +52,20 @@ public sealed class PttTests : IDisposable
     static int Count(Session s, string text) => s.LogLines.Count(l => l.Contains(text));
 
     [Theory]
-    [InlineData(true, true, "NOT KEYING: this link is monitor only.")]
-    [InlineData(false, false, "NOT KEYING: run the mic test first")]
-    public async Task ARefusedPressIsLoggedOnceAndNeverKeys(bool monitorOnly, bool micTestDone, string line)
+    [InlineData("monitor", "NOT KEYING: this link is monitor only.")]
+    [InlineData("no mic test", "NOT KEYING: run the mic test first")]
+    [InlineData("linked", "NOT KEYING: the node is linked")]
+    public async Task ARefusedPressIsLoggedOnceAndNeverKeys(string why, string line)
     {
-        var s = await Connected(new AppSettings { MicTestDone = micTestDone }, 1, monitorOnly);
+        var settings = new AppSettings { MicTestDone = why != "no mic test", BlockWhenLinked = true };
+        var s = await Connected(settings, 1, monitorOnly: why == "monitor");
         try
         {
+            if (why == "linked")
+            {
+                node.SendTextToAll("L T2001");
+                await Until(() => s.LinkedRaw == "T2001");
+            }
             s.Ptt.GuiDown = true;
             await Until(() => s.PttPressed);
             await Task.Delay(200);
