@@ -122,11 +122,11 @@ public sealed partial class Session
     /// <summary>Why a new press may not key, or null.</summary>
     string? Refusal()
     {
-        if (MonitorOnly) return "this link is monitor only.";
-        if (settings?.MicTestDone != true) return "run the mic test first, while not connected.";
-        if (blockWhenLinked && NodeHasLinks()) return "the node is linked, and Setup blocks transmitting while it is.";
-        if (timedOut) return "the transmission timed out. Release PTT to reset.";
-        if (!fullDuplex && RxActive) return "audio is coming in, and full duplex is off.";
+        if (MonitorOnly) return "This link is monitor only.";
+        if (settings?.MicTestDone != true) return "Run the mic test first, while not connected.";
+        if (blockWhenLinked && NodeHasLinks()) return "The node is linked, and Setup blocks transmitting while it is.";
+        if (timedOut) return "The transmission timed out. Release PTT to reset.";
+        if (!fullDuplex && RxActive) return "Audio is coming in, and full duplex is off.";
         return null;
     }
 

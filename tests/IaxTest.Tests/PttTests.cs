@@ -52,9 +52,9 @@ public sealed class PttTests : IDisposable
     static int Count(Session s, string text) => s.LogLines.Count(l => l.Contains(text));
 
     [Theory]
-    [InlineData("monitor", "NOT KEYING: this link is monitor only.")]
-    [InlineData("no mic test", "NOT KEYING: run the mic test first")]
-    [InlineData("linked", "NOT KEYING: the node is linked")]
+    [InlineData("monitor", "NOT KEYING: This link is monitor only.")]
+    [InlineData("no mic test", "NOT KEYING: Run the mic test first")]
+    [InlineData("linked", "NOT KEYING: The node is linked")]
     public async Task ARefusedPressIsLoggedOnceAndNeverKeys(string why, string line)
     {
         var settings = new AppSettings { MicTestDone = why != "no mic test", BlockWhenLinked = true };
@@ -107,7 +107,7 @@ public sealed class PttTests : IDisposable
             await Until(() => s.RxActive);
             s.Ptt.GuiDown = true;
             await Until(() => s.PttPressed);
-            Assert.Equal(1, Count(s, "NOT KEYING: audio is coming in"));
+            Assert.Equal(1, Count(s, "NOT KEYING: Audio is coming in"));
             Assert.False(s.Keyed);
         }
         finally { await s.DisconnectAsync(); }
@@ -128,7 +128,7 @@ public sealed class PttTests : IDisposable
             await Until(() => s.PttPressed);
             await Task.Delay(300);
             Assert.False(s.Keyed);
-            Assert.Equal(1, Count(s, "NOT KEYING: the transmission timed out"));
+            Assert.Equal(1, Count(s, "NOT KEYING: The transmission timed out"));
             s.Ptt.GuiDown = false;
             await Until(() => !s.PttPressed);
             s.Ptt.GuiDown = true;
