@@ -10,7 +10,7 @@ using Stubs;
 
 namespace IaxTest.Tests;
 
-[Collection("RecordTap")]
+[Collection("Shared state")]
 public sealed class NodeCallTests : IDisposable
 {
     readonly NodeIax node;
@@ -47,7 +47,7 @@ public sealed class NodeCallTests : IDisposable
 
     static NodeProfile AppAuth(string password) => new() { Kind = "appauth", CallerId = "n0call", Secret = password, Node = "2000" };
     static NodeProfile NodeMode(string password) => new() { Kind = "node", CallerId = "N0CALL", Secret = password, Node = "1999", DefaultTarget = "2000" };
-    static AppSettings Settings() => new() { ClientId = Guid.NewGuid().ToString(), LowCutHz = 0 };
+    static AppSettings Settings() => new() { ClientId = Guid.NewGuid().ToString(), LowCutHz = 0, MicTestDone = true };
 
     static async Task Until(Func<bool> condition, int ms = 5000)
     {
@@ -133,6 +133,7 @@ public sealed class NodeCallTests : IDisposable
             speaker.Dispose();
             talkerSpeaker.Dispose();
         }
+        Assert.Contains(monitor.LogLines, l => l.Contains("NOT KEYING: This link is monitor only."));
         Assert.DoesNotContain(monitor.LogLines, l => l.Contains("TX  >>> keyed"));
         Assert.InRange(LoudFrames(speakerWav), 20, 40);   // the talker's voice, passed on by the node
     }
