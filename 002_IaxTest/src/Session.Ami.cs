@@ -183,12 +183,13 @@ public sealed partial class Session
     void SetLinked(string raw, bool cut)
     {
         var entries = SplitLinks(raw);
+        var numbers = entries.Select(Digits).ToList();
+        // LinkedRaw goes last, so a reader that sees the new list sees its summary and count too.
+        LinkedSummary = numbers.Count <= 10 ? string.Join(", ", numbers)
+            : string.Join(", ", numbers.Take(10)) + $" and {numbers.Count - 10} more";
         linkedCount = entries.Count;
         linkedCut = cut;
         LinkedRaw = raw;
-        var numbers = entries.Select(Digits).ToList();
-        LinkedSummary = numbers.Count <= 10 ? string.Join(", ", numbers)
-            : string.Join(", ", numbers.Take(10)) + $" and {numbers.Count - 10} more";
     }
 
     /// <summary>
