@@ -8,23 +8,19 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using IaxTest;
 
 namespace AllStarDesktop;
 
 /// <summary>The Field Radio: an olive handheld with an LCD, a channel rocker, memory keys, a
 /// keypad, the action keys and a long PTT bar.</summary>
-internal class FieldRadioFace : SkinFace
+internal class FieldRadioFace : PanelFace
 {
     private static readonly SolidColorBrush Ink = C("#1E2A14"), InkDim = C("#551E2A14"), Glass = C("#A9BC8C"),
         Alarm = C("#8A1C10"), Edge = C("#14170F"), Print = C("#C9CFB4"), Amber = C("#F2A93B");
     private static readonly Brush Body = V("#434A37", "#2B3024"), Cap = V("#2E3326", "#1F231A"),
-        PttOff = V("#262A1F", "#1A1D15"), PttIdle = V("#4A3A1A", "#2E2410"),
-        PttKeyed = V("#D93636", "#7A1414"), PttBlocked = V("#8A5A10", "#3A2608");
-    private static readonly FontFamily Mono = new("Cascadia Mono, Consolas"), Cond = new("Bahnschrift Condensed, Bahnschrift, Segoe UI");
+        PttOff = V("#262A1F", "#1A1D15"), PttIdle = V("#4A3A1A", "#2E2410");
 
     /// <summary>The window around the radio in the same olive.</summary>
     private static readonly (string Key, string Value)[] Palette =
@@ -34,21 +30,19 @@ internal class FieldRadioFace : SkinFace
     };
     public override (string Key, string Value)[] WindowColors => Palette;
 
-    /// <summary>The model number beside the brand; the shell writes the running version into it.</summary>
-    private readonly TextBlock mode = Lcd(13, ""), clock = Lcd(13, ""), name, node = Lcd(22, ""), status = Lcd(13, ""),
-        channel = Lcd(13, "CH --"), rxDb = Lcd(13, "--"), micDb = Lcd(13, "--"), pttLabel, pttTime;
+    private readonly TextBlock channel = Lcd(13, "CH --"), rxDb = Lcd(13, "--"), micDb = Lcd(13, "--");
     private readonly LedMeter rx = Meter(), mic = Meter();
-    private readonly Button[] memories;
 
     public FieldRadioFace() : this(false) { }
 
-    private FieldRadioFace(bool mini)
+    private FieldRadioFace(bool mini) : base(Ink, Alarm, PttOff, PttIdle)
     {
         Background = C("#171A12");
         Padding = mini ? new Thickness(10, 8, 10, 8) : new Thickness(18, 14, 18, 14);
         if (!mini) MinHeight = 640;
 
         // The LCD, with the spectrum in its one star row.
+        mode = Lcd(13, ""); clock = Lcd(13, ""); node = Lcd(22, ""); status = Lcd(13, "");
         name = Lcd(mini ? 30 : 40, "READY");
         Spectrum = new SpectrumView
         {
@@ -107,11 +101,7 @@ internal class FieldRadioFace : SkinFace
         UnlinkButton = Rubber("UNLINK", size, "Unlink", "F4", () => Raise(FaceAction.Unlink));
         LinkButton.Foreground = Amber;
 
-        pttLabel = new TextBlock { Text = "PTT", FontFamily = Cond, FontSize = mini ? 28 : 40, FontWeight = FontWeights.Bold, Foreground = Print, HorizontalAlignment = HorizontalAlignment.Center };
-        pttTime = new TextBlock { Text = "connect first", FontFamily = Mono, FontSize = 12, Foreground = Print, HorizontalAlignment = HorizontalAlignment.Center };
-        var pttStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, IsHitTestVisible = false };
-        pttStack.Children.Add(pttLabel);
-        pttStack.Children.Add(pttTime);
+        var pttStack = PttLines(mini ? 28 : 40, Print);
         Ptt = new PttSurface
         {
             CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(2), BorderBrush = Edge, Background = PttOff,
@@ -179,17 +169,6 @@ internal class FieldRadioFace : SkinFace
         AutomationProperties.SetName(Child, "Field radio");
     }
 
-    public override int MemoryButtons => memories.Length;
-
-    /// <summary>F1 link, F3 monitor, F4 unlink, F5 level, F6 setup, F7 mic test, F8 all links. F2 is
-    /// the window's status key and F12 the PTT hotkey.</summary>
-    public override FaceAction? FunctionKey(Key key) => key switch
-    {
-        Key.F1 => FaceAction.Link, Key.F3 => FaceAction.Monitor, Key.F4 => FaceAction.Unlink,
-        Key.F5 => FaceAction.Level, Key.F6 => FaceAction.Setup, Key.F7 => FaceAction.MicTest,
-        Key.F8 => FaceAction.AllLinks, _ => null,
-    };
-
     /// <summary>Index 1, label "Hub" and node "2000" read "CH 2  HUB 2000"; -1 means no memories.</summary>
     public override void ShowMemory(int index, string label, string nodeNumber) => channel.Text = index >= 0
         ? $"CH {index + 1}  {(label.Length > 0 ? label.ToUpperInvariant() + " " : "")}{nodeNumber}" : "NO MEMORIES";
@@ -202,37 +181,6 @@ internal class FieldRadioFace : SkinFace
         mic.InvalidateVisual();
         rxDb.Text = rxText;
         micDb.Text = micText;
-    }
-
-    public override void SetPtt(PttLook look, string label, string time)
-    {
-        Ptt.Background = look switch { PttLook.Keyed => PttKeyed, PttLook.Blocked => PttBlocked, PttLook.Idle => PttIdle, _ => PttOff };
-        pttLabel.Text = label;
-        pttTime.Text = time;
-    }
-
-    public override void Show(FaceState s)
-    {
-        mode.Text = string.Join("  ", new[] { s.ModeTag, s.Registered ? "REG" : "", s.FullDuplex ? "FD" : "",
-            s.Footswitch ? "FS" : "", s.MonitorOnly ? "MON" : "", s.Keyed ? "TX" : "" }.Where(x => x.Length > 0));
-        clock.Text = (s.LinkedFor + "  " + s.Rtt).Trim();
-        name.Text = s.BigName;
-        node.Text = s.BigNode;
-        var line = s.StatusLine + (s.Connected && s.LinkedSummary.Length > 0 ? "  ·  Linked there: " + s.LinkedSummary : "");
-        status.Text = line;
-        status.ToolTip = line;
-        status.Foreground = s.State == SessionState.ErrorState ? Alarm : Ink;
-        // Each memory key shows its favourite's label, else its node, else a dash.
-        for (int i = 0; i < memories.Length; i++)
-        {
-            var (label, number) = i < s.Memories.Count ? s.Memories[i] : ("", "");
-            string word = label.Length > 0 ? label.ToUpperInvariant() : number.Length > 0 ? number : "—";
-            if (word.Length > 10) word = word[..10];
-            if (memories[i].Content as string == word) continue;
-            memories[i].Content = word;
-            AutomationProperties.SetName(memories[i], number.Length > 0
-                ? $"Memory {i + 1}, {(label.Length > 0 ? label + ", " : "")}node {number}" : $"Memory {i + 1}, empty");
-        }
     }
 
     private static TextBlock Lcd(double size, string text) => new()
@@ -273,19 +221,6 @@ internal class FieldRadioFace : SkinFace
         if (fKey != null) key.ToolTip = $"{name} ({fKey})";
         key.Click += (_, _) => click();
         return key;
-    }
-
-    /// <summary>Keys in rows of the given number of columns, all one height.</summary>
-    private static UniformGrid Keys(int columns, double height, IEnumerable<Button> keys)
-    {
-        var grid = new UniformGrid { Columns = columns, Margin = new Thickness(0, 6, 0, 0) };
-        foreach (var key in keys)
-        {
-            key.Height = height;
-            key.Margin = new Thickness(3);
-            grid.Children.Add(key);
-        }
-        return grid;
     }
 
     /// <summary>The small walkie: the same face laid out beside one column.</summary>

@@ -8,24 +8,20 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using IaxTest;
 
 namespace AllStarDesktop;
 
 /// <summary>The Rack Unit: the display and two VU meters in the upper unit; the dials, node entry,
 /// memory keys, action keys and a square PTT in the lower one.</summary>
-internal class RackUnitFace : SkinFace
+internal class RackUnitFace : PanelFace
 {
     private static readonly SolidColorBrush Glow = C("#39E6C8"), GlowDim = C("#4039E6C8"), Hot = C("#FFB020"),
         Alarm = C("#FF5C5C"), Edge = C("#0A0A0B"), Print = C("#D8DADF"), VfdGround = C("#07090A");
     private static readonly Brush Steel = V("#3A3C40", "#26282B"), Cap = V("#4A4D52", "#2E3034"),
-        PttOff = V("#2A2C30", "#1A1B1E"), PttIdle = V("#4A1E1A", "#2A100D"),
-        PttKeyed = V("#D93636", "#7A1414"), PttBlocked = V("#8A5A10", "#3A2608");
-    private static readonly FontFamily Mono = new("Cascadia Mono, Consolas"), Cond = new("Bahnschrift Condensed, Bahnschrift, Segoe UI");
+        PttOff = V("#2A2C30", "#1A1B1E"), PttIdle = V("#4A1E1A", "#2A100D");
 
     /// <summary>Dark steel around the rack.</summary>
     private static readonly (string Key, string Value)[] Palette =
@@ -35,20 +31,19 @@ internal class RackUnitFace : SkinFace
     };
     public override (string Key, string Value)[] WindowColors => Palette;
 
-    private readonly TextBlock mode = Vfd(12, ""), clock = Vfd(12, ""), name, node = Vfd(20, ""), status = Vfd(12, ""),
-        rxDb = Reading(), micDb = Reading(), pttLabel, pttTime;
+    private readonly TextBlock rxDb = Reading(), micDb = Reading();
     private readonly VuMeter rx = new(), mic = new();
-    private readonly Button[] memories;
 
     public RackUnitFace() : this(false) { }
 
-    private RackUnitFace(bool mini)
+    private RackUnitFace(bool mini) : base(Glow, Alarm, PttOff, PttIdle)
     {
         Background = C("#101112");
         Padding = mini ? new Thickness(10, 8, 10, 8) : new Thickness(18, 14, 18, 14);
         if (!mini) MinHeight = 560;
 
         // The display, with the spectrum in its star row.
+        mode = Vfd(12, ""); clock = Vfd(12, ""); node = Vfd(20, ""); status = Vfd(12, "");
         name = Vfd(mini ? 26 : 34, "READY");
         Spectrum = new SpectrumView
         {
@@ -117,11 +112,7 @@ internal class RackUnitFace : SkinFace
         UnlinkButton = Rubber("UNLINK", 12, "Unlink", "F4", () => Raise(FaceAction.Unlink));
         LinkButton.Foreground = Glow;
 
-        pttLabel = new TextBlock { Text = "PTT", FontFamily = Cond, FontSize = mini ? 26 : 36, FontWeight = FontWeights.Bold, Foreground = Print, HorizontalAlignment = HorizontalAlignment.Center };
-        pttTime = new TextBlock { Text = "connect first", FontFamily = Mono, FontSize = 12, Foreground = Print, HorizontalAlignment = HorizontalAlignment.Center };
-        var pttStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, IsHitTestVisible = false };
-        pttStack.Children.Add(pttLabel);
-        pttStack.Children.Add(pttTime);
+        var pttStack = PttLines(mini ? 26 : 36, Print);
         Ptt = new PttSurface
         {
             CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(2), BorderBrush = Edge, Background = PttOff,
@@ -175,54 +166,12 @@ internal class RackUnitFace : SkinFace
         AutomationProperties.SetName(units, "Rack unit");
     }
 
-    public override int MemoryButtons => memories.Length;
-
-    /// <summary>F1 link, F3 monitor, F4 unlink, F5 level, F6 setup, F7 mic test, F8 all links. F2 is
-    /// the window's status key and F12 the PTT hotkey.</summary>
-    public override FaceAction? FunctionKey(Key key) => key switch
-    {
-        Key.F1 => FaceAction.Link, Key.F3 => FaceAction.Monitor, Key.F4 => FaceAction.Unlink,
-        Key.F5 => FaceAction.Level, Key.F6 => FaceAction.Setup, Key.F7 => FaceAction.MicTest,
-        Key.F8 => FaceAction.AllLinks, _ => null,
-    };
-
     public override void SetLevels(double rxDbValue, double micDbValue, string rxText, string micText)
     {
         rx.Db = rxDbValue;
         mic.Db = micDbValue;
         rxDb.Text = rxText;
         micDb.Text = micText;
-    }
-
-    public override void SetPtt(PttLook look, string label, string time)
-    {
-        Ptt.Background = look switch { PttLook.Keyed => PttKeyed, PttLook.Blocked => PttBlocked, PttLook.Idle => PttIdle, _ => PttOff };
-        pttLabel.Text = label;
-        pttTime.Text = time;
-    }
-
-    public override void Show(FaceState s)
-    {
-        mode.Text = string.Join("  ", new[] { s.ModeTag, s.Registered ? "REG" : "", s.FullDuplex ? "FD" : "",
-            s.Footswitch ? "FS" : "", s.MonitorOnly ? "MON" : "", s.Keyed ? "TX" : "" }.Where(x => x.Length > 0));
-        clock.Text = (s.LinkedFor + "  " + s.Rtt).Trim();
-        name.Text = s.BigName;
-        node.Text = s.BigNode;
-        var line = s.StatusLine + (s.Connected && s.LinkedSummary.Length > 0 ? "  ·  Linked there: " + s.LinkedSummary : "");
-        status.Text = line;
-        status.ToolTip = line;
-        status.Foreground = s.State == SessionState.ErrorState ? Alarm : Glow;
-        // Each memory key shows its favourite's label, else its node, else a dash.
-        for (int i = 0; i < memories.Length; i++)
-        {
-            var (label, number) = i < s.Memories.Count ? s.Memories[i] : ("", "");
-            string word = label.Length > 0 ? label.ToUpperInvariant() : number.Length > 0 ? number : "—";
-            if (word.Length > 10) word = word[..10];
-            if (memories[i].Content as string == word) continue;
-            memories[i].Content = word;
-            AutomationProperties.SetName(memories[i], number.Length > 0
-                ? $"Memory {i + 1}, {(label.Length > 0 ? label + ", " : "")}node {number}" : $"Memory {i + 1}, empty");
-        }
     }
 
     /// <summary>Up to three elements in a row; the middle one takes the spare width.</summary>
@@ -295,19 +244,6 @@ internal class RackUnitFace : SkinFace
         if (fKey != null) key.ToolTip = $"{name} ({fKey})";
         key.Click += (_, _) => click();
         return key;
-    }
-
-    /// <summary>Keys in rows of the given number of columns, all one height.</summary>
-    private static UniformGrid Keys(int columns, double height, IEnumerable<Button> keys)
-    {
-        var grid = new UniformGrid { Columns = columns, Margin = new Thickness(0, 6, 0, 0) };
-        foreach (var key in keys)
-        {
-            key.Height = height;
-            key.Margin = new Thickness(3);
-            grid.Children.Add(key);
-        }
-        return grid;
     }
 
     /// <summary>The small rack unit: the same face in one unit.</summary>
