@@ -27,7 +27,7 @@ public sealed class NodeRegistrar(string node, string password, HttpWtHttp http,
             int status;
             System.Text.Json.JsonElement answer;
             try { (status, answer) = http.Send(url, new { node, password, port = udpPort, takeOver }); }
-            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException)
             {
                 return Result(false, $"Could not reach the registration service: {ex.Message}");
             }

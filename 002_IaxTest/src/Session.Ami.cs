@@ -51,8 +51,9 @@ public sealed partial class Session
         string cmd = $"rpt cmd {amiNode} ilink {n} {(n == 6 ? "0" : node)}";
         try
         {
+            // The command answers nothing when it is carried out; any text is why it was not.
             string output = (await c.CommandAsync(cmd)).Trim();
-            Log($"AMI: {cmd}" + (output.Length > 0 ? " → " + output : ""));
+            Log(output.Length == 0 ? $"AMI: {cmd}" : $"AMI: {what} failed: {output}");
             await RefreshLinksAsync(c);
         }
         catch (Exception ex) { Log($"AMI: {what} failed: {ex.Message}"); }

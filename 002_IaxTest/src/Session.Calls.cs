@@ -53,7 +53,7 @@ public sealed partial class Session
                 return new CallPlan(host, port, user, secret, p.CallerId, called, ReconnectPlan.PublicNode);
             });
         }
-        catch (Exception e) when (e is WtAuthException or InvalidOperationException or HttpRequestException or OperationCanceledException)
+        catch (Exception e) when (e is WtAuthException or InvalidOperationException or HttpRequestException or IOException or OperationCanceledException)
         {
             callProblem = $"{what}: {e.Message.TrimEnd('.')}";
             return null;

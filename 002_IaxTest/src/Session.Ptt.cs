@@ -47,16 +47,19 @@ public sealed partial class Session
     int micLevelPercent;
     string micDeviceName = "";
     (int Id, int Button)? footswitchPin;
-    // The devices the last ConnectAsync picked (the mic test uses them); false levelsGiven means
-    // no ConnectAsync or Set... call has given the levels yet.
+    // The devices the last ConnectAsync picked (the mic test uses them); a false ...Given means
+    // no ConnectAsync or Set... call has given that level yet, so the mic test takes the saved one.
     int? playIdxGiven, micIdxGiven;
-    volatile bool levelsGiven;
+    volatile bool gainGiven, volumeGiven, lowCutGiven;
 
     // Audio thread only.
-    long keyedAtMs, nextDevicePollMs;
+    long keyedAtMs;
     bool pressRefused, timedOut, timeoutWarned, lastFrameLimited, spectrumWasMic;
     SpeechLevel txLevel = new();
-    IReadOnlyList<int> joysticks = [];
+
+    // The joysticks PollDevices last found, and its timer.
+    volatile IReadOnlyList<int> joysticks = [];
+    Timer? devicePoll;
 
     volatile SpeechLevel? levelCheck;
     readonly DafSpectrum spectrum = new();
@@ -67,23 +70,24 @@ public sealed partial class Session
         (txTimeoutSeconds, hotkeyF12, blockWhenLinked, fullDuplex) = (s.TxTimeout, s.HotkeyF12, s.BlockWhenLinked, s.FullDuplex);
         (lockMicLevel, micLevelPercent, micDeviceName) = (s.LockMicLevel, s.MicLevelPercent, s.MicDevice ?? "");
         footswitchPin = Joystick.ReadPin(Path.Combine(AppSettings.Dir, "footswitch.cfg"));
-        nextDevicePollMs = 0;
+        if (OperatingSystem.IsWindows()) devicePoll ??= new Timer(_ => PollDevices(), null, 0, 2000);
     }
 
-    /// <summary>Any input held: the button, F12 when it is the hotkey, the footswitch. Every 2 s it
-    /// also looks again for joysticks (asking absent ones is slow) and holds the mic level.</summary>
+    /// <summary>Every 2 s while a connection runs, off the audio thread: looks again for joysticks
+    /// (asking absent ones is slow) and holds the mic level.</summary>
+    void PollDevices()
+    {
+        if (life == null) return;
+        joysticks = Joystick.Connected();
+        if (lockMicLevel && WinMicLevel.Get(micDeviceName) is { } level && level.Percent != micLevelPercent)
+            WinMicLevel.Set(micDeviceName, micLevelPercent);
+    }
+
+    /// <summary>Any input held: the button, F12 when it is the hotkey, the footswitch.</summary>
     bool InputHeld()
     {
         if (Ptt.GuiDown || hotkeyF12 && Hotkey.F12Down()) return true;
-        if (!OperatingSystem.IsWindows()) return false;
-        if (Environment.TickCount64 >= nextDevicePollMs)
-        {
-            nextDevicePollMs = Environment.TickCount64 + 2000;
-            joysticks = Joystick.Connected();
-            if (lockMicLevel && WinMicLevel.Get(micDeviceName) is { } level && level.Percent != micLevelPercent)
-                WinMicLevel.Set(micDeviceName, micLevelPercent);
-        }
-        return Joystick.Down(joysticks, footswitchPin);
+        return OperatingSystem.IsWindows() && Joystick.Down(joysticks, footswitchPin);
     }
 
     /// <summary>The keying decision, asked for each processed mic frame.</summary>
@@ -215,10 +219,10 @@ public sealed partial class Session
     async Task<MicTest.Result> MicTestAsync(Action<string> warn, Action<string> warn2, Action<double> levelDb,
         Action<string> state, CancellationToken ct)
     {
-        var saved = levelsGiven && micIdxGiven != null ? null : AppSettings.Load();
-        double gainDb = levelsGiven ? CurrentGainDb : saved!.MicGainDb;
-        double volume = levelsGiven ? volumeGain : Math.Pow(10, saved!.VolumeDb / 20);
-        int lowCut = levelsGiven ? lowCutHz : saved!.LowCutHz;
+        var saved = gainGiven && volumeGiven && lowCutGiven && micIdxGiven != null ? null : AppSettings.Load();
+        double gainDb = gainGiven ? CurrentGainDb : saved!.MicGainDb;
+        double volume = volumeGiven ? volumeGain : Math.Pow(10, saved!.VolumeDb / 20);
+        int lowCut = lowCutGiven ? lowCutHz : saved!.LowCutHz;
         IAudioIn? input = micGiven;
         IAudioOut? output = speakerGiven;
         try

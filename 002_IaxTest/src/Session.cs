@@ -301,11 +301,11 @@ public sealed partial class Session
     {
         CurrentGainDb = db;
         micGain = Math.Pow(10, db / 20);
-        levelsGiven = true;
+        gainGiven = true;
     }
 
-    public void SetVolumeDb(double db) => (volumeGain, levelsGiven) = (Math.Pow(10, db / 20), true);   // -∞ mutes
-    public void SetLowCut(int hz) => (lowCutHz, levelsGiven) = (hz, true);
+    public void SetVolumeDb(double db) => (volumeGain, volumeGiven) = (Math.Pow(10, db / 20), true);   // -∞ mutes
+    public void SetLowCut(int hz) => (lowCutHz, lowCutGiven) = (hz, true);
 
     /// <summary>RMS level of a frame in dBFS, floor -90.</summary>
     internal static double LevelDb(short[] f)

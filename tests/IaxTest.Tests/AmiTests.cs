@@ -71,6 +71,9 @@ public sealed class AmiTests : IDisposable
             Assert.Empty(s.DirectLinks);
             Assert.Empty(Session.SplitLinks(s.LinkedRaw));
             Assert.Contains(s.LogLines, l => l.Contains("AMI: rpt cmd 2000 ilink 2 2002"));
+            // A command the node answers with a reason was not carried out.
+            await s.AmiLinkAsync("2000", monitorOnly: false);
+            Assert.Contains(s.LogLines, l => l.Contains("AMI: link 2000 failed: "));
         }
         finally { await s.DisconnectAsync(); }
         Assert.False(s.AmiReady);

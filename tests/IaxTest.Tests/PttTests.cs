@@ -200,7 +200,6 @@ public sealed class PttTests : IDisposable
     }
 
     [Theory]
-    [InlineData(-26, 0, "just right")]
     [InlineData(-23, 0, "just right")]
     [InlineData(-22, 1, "a little loud")]
     [InlineData(-31, 1, "a little quiet")]

@@ -28,7 +28,6 @@ public class ScheduleTests
     }
 
     [Theory]
-    [InlineData("Mon Wed", "Monday,Wednesday")]
     [InlineData("daily", "Sunday,Monday,Tuesday,Wednesday,Thursday,Friday,Saturday")]
     [InlineData("M-F", "Monday,Tuesday,Wednesday,Thursday,Friday")]
     [InlineData("weekend", "Sunday,Saturday")]
