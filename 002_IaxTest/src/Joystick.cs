@@ -58,9 +58,9 @@ public static class Joystick
         catch { return null; }
     }
 
-    /// <summary>The footswitch is held: the pinned button, or with no pin any button of the
-    /// joysticks <paramref name="ids"/>.</summary>
+    /// <summary>The footswitch is held: the pinned button of a joystick among <paramref name="ids"/>
+    /// (an absent one is slow to ask), or with no pin any button of those joysticks.</summary>
     public static bool Down(IEnumerable<int> ids, (int Id, int Button)? pin) => pin is { } p
-        ? Buttons(p.Id) is int held && (held >> (p.Button - 1) & 1) != 0
+        ? ids.Contains(p.Id) && Buttons(p.Id) is int held && (held >> (p.Button - 1) & 1) != 0
         : ids.Any(id => Buttons(id) is int held && held != 0);
 }

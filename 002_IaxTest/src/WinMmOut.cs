@@ -45,7 +45,8 @@ public sealed unsafe class WinMmOut : IAudioOut
             next = (next + 1) % Buffers;
             h->Flags &= ~WinMm.Done;
             Marshal.Copy(frame, 0, h->Data, Math.Min(frame.Length, WinMm.FrameSamples));
-            WinMm.waveOutWrite(handle, h, sizeof(WinMm.WaveHdr));
+            // A buffer the driver did not take stays free for the next frame.
+            if (WinMm.waveOutWrite(handle, h, sizeof(WinMm.WaveHdr)) != 0) h->Flags |= WinMm.Done;
         }
     }
 
@@ -121,7 +122,7 @@ internal static unsafe class WinMm
     }
 
     [DllImport("winmm.dll")] public static extern uint waveOutGetNumDevs();
-    [DllImport("winmm.dll", CharSet = CharSet.Unicode)] public static extern int waveOutGetDevCapsW(uint id, out WaveOutCaps caps, uint size);
+    [DllImport("winmm.dll", CharSet = CharSet.Unicode)] public static extern int waveOutGetDevCapsW(nuint id, out WaveOutCaps caps, uint size);
     [DllImport("winmm.dll")] public static extern int waveOutOpen(out IntPtr handle, uint id, ref WaveFormat format, IntPtr callback, IntPtr instance, uint flags);
     [DllImport("winmm.dll")] public static extern int waveOutPrepareHeader(IntPtr handle, WaveHdr* hdr, int size);
     [DllImport("winmm.dll")] public static extern int waveOutUnprepareHeader(IntPtr handle, WaveHdr* hdr, int size);
@@ -129,7 +130,7 @@ internal static unsafe class WinMm
     [DllImport("winmm.dll")] public static extern int waveOutReset(IntPtr handle);
     [DllImport("winmm.dll")] public static extern int waveOutClose(IntPtr handle);
     [DllImport("winmm.dll")] public static extern uint waveInGetNumDevs();
-    [DllImport("winmm.dll", CharSet = CharSet.Unicode)] public static extern int waveInGetDevCapsW(uint id, out WaveInCaps caps, uint size);
+    [DllImport("winmm.dll", CharSet = CharSet.Unicode)] public static extern int waveInGetDevCapsW(nuint id, out WaveInCaps caps, uint size);
     [DllImport("winmm.dll")] public static extern int waveInOpen(out IntPtr handle, uint id, ref WaveFormat format, IntPtr callback, IntPtr instance, uint flags);
     [DllImport("winmm.dll")] public static extern int waveInPrepareHeader(IntPtr handle, WaveHdr* hdr, int size);
     [DllImport("winmm.dll")] public static extern int waveInUnprepareHeader(IntPtr handle, WaveHdr* hdr, int size);
