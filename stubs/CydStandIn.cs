@@ -6,8 +6,8 @@
  *    002_IaxTest/src/CydSender.cs): a frame counts when its sync, length and checksum are right;
  *  - it answers the ESP32 ROM bootloader's serial protocol (SLIP frames; SYNC, answered several
  *    times as the ROM does, SPI_ATTACH, SPI_SET_PARAMS, FLASH_BEGIN, FLASH_DATA with its checksum
- *    and sequence checked, FLASH_END), keeps the image it is sent and writes it to --image-out
- *    when that is given.
+ *    and sequence checked), keeps the image it is sent once its last block is in and writes it to
+ *    --image-out when that is given.
  * A pseudo-terminal has no DTR/RTS lines, so there is no reset: the stand-in takes both at any
  * time. Bytes that start with 0xC0 outside a spectrum frame are read as the bootloader's.
  */
@@ -43,7 +43,7 @@ public sealed class CydStandIn : IDisposable
     readonly List<byte> frame = new();   // a spectrum frame being received
     List<byte>? slip;                    // a bootloader message being received
     bool escaped;
-    byte[]? flash;                       // between FLASH_BEGIN and FLASH_END
+    byte[]? flash;                       // from FLASH_BEGIN to the last block
     int blockSize, nextBlock;
     volatile byte[]? image;
 
@@ -132,7 +132,6 @@ public sealed class CydStandIn : IDisposable
             0x0D or 0x0B => (byte)0,
             0x02 => Begin(data),
             0x03 => Data(data, BinaryPrimitives.ReadUInt32LittleEndian(packet.AsSpan(4))),
-            0x04 => End(),
             _ => (byte)0x05,   // "invalid message", as the ROM says to what it doesn't know
         };
         // The ROM answers a good SYNC several times over.
@@ -173,13 +172,7 @@ public sealed class CydStandIn : IDisposable
         if (sequence != nextBlock || length != data.Length - 16 || length > blockSize) return 0x05;
         int at = sequence * blockSize;
         data.Slice(16, Math.Clamp(flash.Length - at, 0, length)).CopyTo(flash.AsSpan(Math.Min(at, flash.Length)));
-        nextBlock++;
-        return 0;
-    }
-
-    byte End()
-    {
-        if (flash == null || (long)nextBlock * blockSize < flash.Length) return 0x06;   // "failed to act": blocks missing
+        if ((long)++nextBlock * blockSize < flash.Length) return 0;
         image = flash;
         flash = null;
         if (imageOut.Length > 0) File.WriteAllBytes(imageOut, image);

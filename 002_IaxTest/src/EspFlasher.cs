@@ -13,8 +13,8 @@
  *  - The steps: SYNC (0x07 0x07 0x12 0x20 and 32 times 0x55) until the loader answers, then
  *    SPI_ATTACH, SPI_SET_PARAMS (a 4 MB flash), FLASH_BEGIN (size, number of blocks, block size,
  *    address), one FLASH_DATA per 1 KB block (its length, its sequence number, two zero words, the
- *    block padded with 0xFF), FLASH_END (stay in the loader), and a reset through RTS that starts
- *    the new firmware.
+ *    block padded with 0xFF; each is written when the loader acknowledges it), and a reset through
+ *    RTS that starts the new firmware. No FLASH_END: its "run the app" may leave without a reply.
  * Failures throw an exception whose message says what went wrong (a TimeoutException when the
  * loader stops answering, an IOException when it refuses a command or never answers SYNC).
  */
@@ -26,7 +26,7 @@ namespace IaxTest;
 public static class EspFlasher
 {
     public const int Baud = 115200, BlockSize = 0x400;
-    const byte FlashBegin = 0x02, FlashData = 0x03, FlashEnd = 0x04, Sync = 0x08, SpiSetParams = 0x0B, SpiAttach = 0x0D;
+    const byte FlashBegin = 0x02, FlashData = 0x03, Sync = 0x08, SpiSetParams = 0x0B, SpiAttach = 0x0D;
 
     /// <summary>Writes image at the flash address; progress gets (bytes written, image size) after each block.</summary>
     public static void Flash(string port, byte[] image, int address, Action<int, int>? progress)
@@ -58,7 +58,6 @@ public static class EspFlasher
             Command(serial, FlashData, data, 5000, checksum);
             progress?.Invoke(seq * BlockSize + n, image.Length);
         }
-        Command(serial, FlashEnd, Words(1), 3000);
         SetLines(serial, dtr: false, rts: true);
         Thread.Sleep(100);
         SetLines(serial, dtr: false, rts: false);
@@ -139,7 +138,6 @@ public static class EspFlasher
     {
         FlashBegin => "FLASH_BEGIN",
         FlashData => "FLASH_DATA",
-        FlashEnd => "FLASH_END",
         Sync => "SYNC",
         SpiSetParams => "SPI_SET_PARAMS",
         _ => "SPI_ATTACH",
