@@ -1,5 +1,8 @@
 /*
- * STAND-IN for an AllStar node's IAX2 port, on 127.0.0.1 only. It takes calls to its node number
+ * STAND-IN for an AllStar node's IAX2 port, on 127.0.0.1 only. Like Asterisk by default it wants a
+ * call token: it answers a NEW with an empty CALLTOKEN element with a CALLTOKEN frame whose token
+ * (the time and an HMAC of it and the caller's address under a random key of its own) it then
+ * checks in the NEW sent again, and refuses a NEW without one. It takes calls to its node number
  * from the user it was given, challenges them with MD5 and checks the answer (REJECT with a cause
  * when it is wrong), accepts and answers, and then works like a parrot: the voice a caller sends
  * between the radio key and unkey control frames is played back to that caller after the unkey,
@@ -10,13 +13,16 @@
  * And node-mode links: a username of digits is the linking node's number, and the link is accepted
  * without a challenge when it comes from the IP:port the registry recorded for that node (its
  * GET lookup/<node>).
- * It answers PING and LAGRQ, ACKs what it receives, and prints and keeps (Heard) the DTMF digits
+ * It answers PING and LAGRQ, ACKs what it receives (a frame it already had is ACKed again, not
+ * taken again), resends what a caller leaves unacknowledged (dropping a call after five tries,
+ * or on an INVAL), and prints and keeps (Heard) the DTMF digits
  * and text frames. Tests and other stand-ins can send text to every caller and drop the calls.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using IaxTest;
@@ -39,6 +45,8 @@ public sealed class NodeIax : IDisposable
     readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(2) };
     readonly ConcurrentDictionary<(IPEndPoint, int), Caller> calls = new();
     readonly CancellationTokenSource stop = new();
+    readonly byte[] tokenKey = RandomNumberGenerator.GetBytes(32);
+    readonly Timer ticker;
     int nextCall;
 
     NodeIax(int port, string user, string secret, string node, string web)
@@ -49,6 +57,7 @@ public sealed class NodeIax : IDisposable
         this.node = node;
         SecretFor = u => u == user ? secret : null;
         _ = LoopAsync();
+        ticker = new Timer(_ => Tick(), null, 250, 250);
         Console.WriteLine($"node: IAX2 on 127.0.0.1:{Port}, node {node}, user {user}");
     }
 
@@ -111,14 +120,23 @@ public sealed class NodeIax : IDisposable
             }
             return;
         }
-        if (f.Type == Iax2.Iax && f.Sub == Iax2.New)
+        if (c == null && f.Type == Iax2.Iax && f.Sub == Iax2.New)
         {
-            if (c != null) return;
             var ies = IaxIes.Parse(f.Data);
+            string? token = ies.Text(Iax2.IeCallToken);
+            if (token == "")
+            {
+                new IaxLink(udp, from, 1) { RemoteCall = f.Source }.Send(Iax2.Iax, Iax2.CallToken,
+                    new IaxIes().Add(Iax2.IeCallToken, CallToken(from, DateTimeOffset.UtcNow.ToUnixTimeSeconds())));
+                return;
+            }
             var link = new IaxLink(udp, from, Interlocked.Increment(ref nextCall) % 0x7FFF + 1) { RemoteCall = f.Source };
             link.Received(f);
             string user = ies.Text(Iax2.IeUsername) ?? "", called = ies.Text(Iax2.IeCalledNumber) ?? "";
-            if (called != node) Reject(link, $"Node {called} is not here");
+            if (token == null || !long.TryParse(token.Split('?')[0], out long at)
+                || DateTimeOffset.UtcNow.ToUnixTimeSeconds() - at is < 0 or > 10 || token != CallToken(from, at))
+                Reject(link, "No valid call token");
+            else if (called != node) Reject(link, $"Node {called} is not here");
             else if (SecretFor(user) == null && user.Length > 0 && user.All(char.IsAsciiDigit)) LinkNode(link, key, user, from);
             else if ((SecretFor(user) ?? TokenFor(user)) is not { } secret) Reject(link, $"No such user: {user}");
             else
@@ -130,13 +148,15 @@ public sealed class NodeIax : IDisposable
             }
             return;
         }
-        if (c == null) return;
-        c.Link.Received(f);
+        if (c == null || !c.Link.Received(f)) return;
         if (f.Type == Iax2.Iax)
         {
             switch (f.Sub)
             {
-                case Iax2.Ack: return;
+                case Iax2.Inval:
+                    calls.TryRemove(key, out _);
+                    return;
+                case Iax2.CallToken: return;
                 case Iax2.Ping: c.Link.Send(Iax2.Iax, Iax2.Pong, null, f.Timestamp); return;
                 case Iax2.LagRq: c.Link.Send(Iax2.Iax, Iax2.LagRp, null, f.Timestamp); return;
                 case Iax2.AuthRep:
@@ -201,6 +221,17 @@ public sealed class NodeIax : IDisposable
         Answer(c, from);
     }
 
+    /// <summary>A call token for a caller's address at a time (Unix seconds): the time, '?', the HMAC.</summary>
+    string CallToken(IPEndPoint from, long at) =>
+        $"{at}?" + Convert.ToHexStringLower(HMACSHA256.HashData(tokenKey, Encoding.UTF8.GetBytes($"{from} {at}")));
+
+    /// <summary>Resends what callers have not acknowledged, and drops a call that stopped acknowledging.</summary>
+    void Tick()
+    {
+        foreach (var (key, c) in calls)
+            if (!c.Link.ResendDue() && calls.TryRemove(key, out _)) Console.WriteLine($"node: {c.User} stopped acknowledging, the call is dropped");
+    }
+
     /// <summary>The token the web stand-in last gave this callsign, when it was for this node.</summary>
     string? TokenFor(string callsign) =>
         AskWeb("token/" + Uri.EscapeDataString(callsign)) is { } t && Field(t, "node") == node ? Field(t, "token") : null;
@@ -256,6 +287,7 @@ public sealed class NodeIax : IDisposable
     public void Dispose()
     {
         stop.Cancel();
+        ticker.Dispose();
         udp.Dispose();
         http.Dispose();
     }

@@ -2,8 +2,11 @@
  * IAX2 on the wire (RFC 5456): the frame and information-element codes used here, full and mini
  * frames, the information elements, the G.711 µ-law codec and the MD5 challenge answer. IaxLink
  * keeps one call's call numbers, sequence numbers and clock and sends that call's frames; the
- * session's calls (IaxCall) and the node stand-in both use it. Reliable frames are sent once:
- * there is no retransmission.
+ * session's calls (IaxCall) and the node stand-in both use it. It keeps every full frame it sends
+ * (all but ACK, INVAL and VNAK) until the peer acknowledges it, by an ACK with its timestamp or by
+ * the ISeq of any frame, and resends it with the retransmit bit when its owner's tick says so or a
+ * VNAK asks. It ACKs a received frame it has already had again instead of handing it on, and
+ * answers one from ahead of the sequence with a VNAK.
  */
 using System.Diagnostics;
 using System.Net;
@@ -19,13 +22,13 @@ public static class Iax2
     public const byte DtmfEnd = 1, Voice = 2, Control = 4, Iax = 6, Text = 7, DtmfBegin = 12;
     // Subclasses of IAX frames.
     public const byte New = 1, Ping = 2, Pong = 3, Ack = 4, Hangup = 5, Reject = 6, Accept = 7,
-        AuthReq = 8, AuthRep = 9, Inval = 10, LagRq = 11, LagRp = 12;
+        AuthReq = 8, AuthRep = 9, Inval = 10, LagRq = 11, LagRp = 12, Vnak = 18, CallToken = 40;
     // Subclasses of control frames.
     public const byte ControlHangup = 1, Answer = 4, Busy = 5, Key = 12, Unkey = 13;
     // Information elements.
     public const byte IeCalledNumber = 1, IeCallingNumber = 2, IeCallingName = 4, IeUsername = 6,
         IeCapability = 8, IeFormat = 9, IeVersion = 11, IeAuthMethods = 14, IeChallenge = 15,
-        IeMd5Result = 16, IeCause = 22, IeCauseCode = 42;
+        IeMd5Result = 16, IeCause = 22, IeCauseCode = 42, IeCallToken = 54;
     public const uint FormatUlaw = 4;
     public const ushort AuthMd5 = 2;
     // Q.931 cause codes: user busy, call rejected.
@@ -149,7 +152,8 @@ public sealed class IaxIes
 /// <summary>
 /// One call's side of the wire: its call numbers, the sequence numbers, the call's clock for
 /// timestamps, and the sending of full frames, ACKs and voice (a full voice frame first and when
-/// the 16-bit timestamp wraps, mini frames otherwise). Safe to send from several threads.
+/// the 16-bit timestamp wraps, mini frames otherwise), and the sent frames not yet acknowledged.
+/// Safe to send from several threads.
 /// </summary>
 public sealed class IaxLink(UdpClient udp, IPEndPoint peer, int localCall)
 {
@@ -157,17 +161,77 @@ public sealed class IaxLink(UdpClient udp, IPEndPoint peer, int localCall)
     readonly object gate = new();
     byte oseq, iseq;
     uint lastVoice = uint.MaxValue;
+    readonly List<Sent> unacked = [];
+
+    sealed record Sent(byte Seq, uint Timestamp, byte[] Bytes)
+    {
+        public int Tries;
+        public long Due = Environment.TickCount64 + 1000;
+    }
 
     public IPEndPoint Peer => peer;
     public int LocalCall => localCall;
     public int RemoteCall { get; set; }
     public uint Now => (uint)clock.ElapsedMilliseconds;
 
-    /// <summary>Notes a received full frame: the next expected sequence number follows it.</summary>
-    public void Received(IaxFrame f)
+    /// <summary>
+    /// Takes in a received full frame: its ISeq, and an ACK's timestamp, acknowledge sent frames; a
+    /// VNAK resends those from its ISeq on. True when the owner is to handle the frame: the next one
+    /// in sequence, an INVAL or a CALLTOKEN. An older one is ACKed again, a newer one gets a VNAK.
+    /// </summary>
+    public bool Received(IaxFrame f)
     {
-        if (f.Full && !(f.Type == Iax2.Iax && f.Sub is Iax2.Ack or Iax2.Inval))
-            lock (gate) iseq = (byte)(f.OSeq + 1);
+        lock (gate)
+        {
+            bool ack = f.Type == Iax2.Iax && f.Sub == Iax2.Ack;
+            unacked.RemoveAll(s => (sbyte)(f.ISeq - s.Seq) > 0 || ack && s.Timestamp == f.Timestamp);
+            if (f.Type == Iax2.Iax && f.Sub is Iax2.Ack or Iax2.Inval or Iax2.Vnak or Iax2.CallToken)
+            {
+                if (f.Sub == Iax2.Vnak)
+                    foreach (var s in unacked.Where(s => (sbyte)(s.Seq - f.ISeq) >= 0)) Resend(s);
+                return f.Sub is Iax2.Inval or Iax2.CallToken;
+            }
+            if (f.OSeq == iseq)
+            {
+                iseq++;
+                return true;
+            }
+            if ((byte)(iseq - f.OSeq) is > 0 and < 128) Ack(f);
+            else Send(Iax2.Iax, Iax2.Vnak);
+            return false;
+        }
+    }
+
+    /// <summary>Resends each unacknowledged frame whose time has come, 1, 2, 4 and 8 s apart; false
+    /// when one has been sent five times unanswered.</summary>
+    public bool ResendDue()
+    {
+        lock (gate)
+        {
+            foreach (var s in unacked.Where(s => s.Due <= Environment.TickCount64))
+            {
+                if (s.Tries == 4) return false;
+                Resend(s);
+                s.Due = Environment.TickCount64 + Math.Min(8000, 2000 << s.Tries++);
+            }
+            return true;
+        }
+    }
+
+    void Resend(Sent s)
+    {
+        s.Bytes[2] |= 0x80;   // the R bit
+        Put(s.Bytes);
+    }
+
+    /// <summary>Starts the call's link over (new sequence numbers, no remote call number), as for a NEW sent again.</summary>
+    public void Restart()
+    {
+        lock (gate)
+        {
+            (oseq, iseq, RemoteCall) = (0, 0, 0);
+            unacked.Clear();
+        }
     }
 
     public void Send(byte type, byte sub, byte[]? data = null, uint? timestamp = null)
@@ -176,8 +240,13 @@ public sealed class IaxLink(UdpClient udp, IPEndPoint peer, int localCall)
         {
             var f = new IaxFrame { Full = true, Source = localCall, Dest = RemoteCall, Timestamp = timestamp ?? Now,
                 OSeq = oseq, ISeq = iseq, Type = type, Sub = sub, Data = data ?? [] };
-            if (!(type == Iax2.Iax && sub is Iax2.Ack or Iax2.Inval)) oseq++;
-            Put(f.ToBytes());
+            var bytes = f.ToBytes();
+            if (!(type == Iax2.Iax && sub is Iax2.Ack or Iax2.Inval or Iax2.Vnak))
+            {
+                oseq++;
+                unacked.Add(new Sent(f.OSeq, f.Timestamp, bytes));
+            }
+            Put(bytes);
         }
     }
 

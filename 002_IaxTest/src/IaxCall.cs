@@ -1,9 +1,12 @@
 /*
- * One outgoing IAX2 call as the session places it: NEW with the caller's details, the MD5 answer
- * to the node's challenge, ACCEPT and ANSWER, then voice, keying, DTMF and text, a PING and a
- * LAGRQ every two seconds whose echoed timestamps give the round-trip time, and how the call
- * ended (kind, reason, the causes the node gave). The session's receive loop hands it every frame
- * for its call number. An answered call that hears nothing for 15 seconds counts as dropped.
+ * One outgoing IAX2 call as the session places it: NEW with the caller's details and an empty
+ * CALLTOKEN (sent again, with the token, when the node answers with one), the MD5 answer to the
+ * node's challenge, ACCEPT and ANSWER, then voice, keying, DTMF and text, a PING and a LAGRQ
+ * every two seconds whose echoed timestamps give the round-trip time, and how the call ended
+ * (kind, reason, the causes the node gave). The session's receive loop hands it every frame for
+ * its call number. A tick every 250 ms resends what the node has not acknowledged (IaxLink). An
+ * answered call that hears nothing for 15 seconds, a frame sent five times unacknowledged, and an
+ * INVAL from the node count as dropped.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -16,9 +19,10 @@ internal sealed class IaxCall
     readonly string user, secret, callerId, called;
     readonly TaskCompletionSource up = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly TaskCompletionSource ended = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    Timer? pinger;
+    Timer? ticker;
     long lastHeard = Environment.TickCount64;
-    int pings;
+    int ticks, pings;
+    string? token;
 
     public IaxCall(UdpClient udp, IPEndPoint peer, int localCall, string user, string secret, string callerId, string called)
     {
@@ -43,10 +47,16 @@ internal sealed class IaxCall
     public Action<byte[]>? Voice;
     public Action<string>? Text;
 
-    public void Start() => link.Send(Iax2.Iax, Iax2.New, new IaxIes()
+    public void Start()
+    {
+        ticker = new Timer(_ => Tick(), null, 250, 250);
+        SendNew();
+    }
+
+    void SendNew() => link.Send(Iax2.Iax, Iax2.New, new IaxIes()
         .Add(Iax2.IeVersion, (ushort)2).Add(Iax2.IeCalledNumber, called).Add(Iax2.IeCallingNumber, callerId)
         .Add(Iax2.IeCallingName, callerId).Add(Iax2.IeUsername, user)
-        .Add(Iax2.IeFormat, Iax2.FormatUlaw).Add(Iax2.IeCapability, Iax2.FormatUlaw));
+        .Add(Iax2.IeFormat, Iax2.FormatUlaw).Add(Iax2.IeCapability, Iax2.FormatUlaw).Add(Iax2.IeCallToken, token ?? ""));
 
     public void Handle(IaxFrame f)
     {
@@ -57,8 +67,8 @@ internal sealed class IaxCall
             if (Answered) Voice?.Invoke(f.Data);
             return;
         }
-        link.Received(f);
-        if (link.RemoteCall == 0) link.RemoteCall = f.Source;
+        if (!link.Received(f)) return;
+        if (link.RemoteCall == 0 && !(f.Type == Iax2.Iax && f.Sub == Iax2.CallToken)) link.RemoteCall = f.Source;
         if (f.Type == Iax2.Iax)
         {
             var ies = IaxIes.Parse(f.Data);
@@ -66,7 +76,15 @@ internal sealed class IaxCall
             bool busy = ies.Number(Iax2.IeCauseCode) == Iax2.CauseBusy;
             switch (f.Sub)
             {
-                case Iax2.Ack: return;
+                case Iax2.Inval: End(EndKind.Ended, "The node no longer knows this call"); return;
+                case Iax2.CallToken:
+                    if (token == null && ies.Text(Iax2.IeCallToken) is { Length: > 0 } t)
+                    {
+                        token = t;
+                        link.Restart();
+                        SendNew();
+                    }
+                    return;
                 case Iax2.AuthReq:
                     if (((ies.Number(Iax2.IeAuthMethods) ?? 0) & Iax2.AuthMd5) == 0)
                         End(EndKind.Refused, "The node asks for an authentication other than MD5");
@@ -96,7 +114,6 @@ internal sealed class IaxCall
         if (f.Type == Iax2.Control && f.Sub == Iax2.Answer && !Answered)
         {
             Answered = true;
-            pinger = new Timer(_ => Tick(), null, 0, 2000);
             up.TrySetResult();
         }
         else if (f.Type == Iax2.Control && f.Sub == Iax2.Busy) End(EndKind.Busy, "The node is busy");
@@ -108,12 +125,12 @@ internal sealed class IaxCall
     void Tick()
     {
         if (IsEnded) return;
-        if (Environment.TickCount64 - Interlocked.Read(ref lastHeard) > 15000)
+        if (!link.ResendDue()) End(EndKind.Ended, "The node stopped acknowledging what was sent");
+        else if (Answered && ticks++ % 8 == 0)
         {
-            End(EndKind.Ended, "The node stopped answering");
-            return;
+            if (Environment.TickCount64 - Interlocked.Read(ref lastHeard) > 15000) End(EndKind.Ended, "The node stopped answering");
+            else link.Send(Iax2.Iax, pings++ % 2 == 0 ? Iax2.Ping : Iax2.LagRq);
         }
-        link.Send(Iax2.Iax, pings++ % 2 == 0 ? Iax2.Ping : Iax2.LagRq);
     }
 
     public void SendVoice(byte[] ulaw) { if (Answered && !IsEnded) link.SendVoice(ulaw); }
@@ -134,7 +151,7 @@ internal sealed class IaxCall
         {
             if (IsEnded) return;
             (Kind, Reason) = (kind, reason);
-            pinger?.Dispose();
+            ticker?.Dispose();
             ended.TrySetResult();
         }
         up.TrySetResult();

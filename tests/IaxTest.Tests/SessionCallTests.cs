@@ -1,8 +1,10 @@
 /*
  * Session's calls against the node stand-in on 127.0.0.1: connect and hang up, talking through
- * the stand-in's parrot, a wrong secret, nothing answering, DTMF in each method, and the retry
- * after the node drops the call.
+ * the stand-in's parrot, a wrong secret, nothing answering, DTMF in each method, the retry
+ * after the node drops the call, and a lost and a repeated frame on the way.
  */
+using System.Net;
+using System.Net.Sockets;
 using IaxTest;
 using Stubs;
 
@@ -159,5 +161,46 @@ public sealed class SessionCallTests : IDisposable
         node.HangupAll();
         await Until(() => s.State == SessionState.ErrorState);
         Assert.Contains("The node ended the call", s.StatusText);
+    }
+
+    [Fact]
+    public async Task ALostFrameIsSentAgainAndARepeatedOneIsTakenOnce()
+    {
+        // A relay between the session and the node that loses the first AUTHREP and sends the first DTMF frame twice.
+        using var relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var nodeAt = new IPEndPoint(IPAddress.Loopback, node.Port);
+        IPEndPoint? sessionAt = null;
+        bool lost = false, doubled = false;
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var r = await relay.ReceiveAsync();
+                    bool toNode = !r.RemoteEndPoint.Equals(nodeAt);
+                    if (toNode) sessionAt = r.RemoteEndPoint;
+                    int copies = 1;
+                    if (toNode && IaxFrame.Parse(r.Buffer) is { Full: true } f)
+                    {
+                        if (f is { Type: Iax2.Iax, Sub: Iax2.AuthRep } && !lost) (lost, copies) = (true, 0);
+                        if (f.Type == Iax2.DtmfEnd && !doubled) (doubled, copies) = (true, 2);
+                    }
+                    for (int i = 0; i < copies; i++) await relay.SendAsync(r.Buffer, toNode ? nodeAt : sessionAt!);
+                }
+            }
+            catch (ObjectDisposedException) { }
+        });
+        var p = Profile();
+        p.Port = ((IPEndPoint)relay.Client.LocalEndPoint!).Port;
+        var s = new Session(null, null);
+        await s.ConnectAsync(p, new AppSettings(), -1, -1, null, false);
+        Assert.Equal(SessionState.Connected, s.State);
+        await s.SendDtmfAsync("5", "end");
+        await s.SendDtmfAsync("6", "end");
+        await Until(() => node.Heard.Count >= 2);
+        await s.DisconnectAsync();
+        Assert.True(lost && doubled);
+        Assert.Equal(["DTMF 5", "DTMF 6"], node.Heard.ToArray());
     }
 }
