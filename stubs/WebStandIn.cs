@@ -7,7 +7,8 @@
  *        --password and refuses any other pair. The client id that signed in last holds the
  *        callsign's sign-in; another client id gets 409 unless it asks to take it over.
  *   POST /register: the registration of --node with --node-password. It records the IP the request
- *        came from with the port sent; another address gets 409 unless it asks to take over.
+ *        came from with the port sent. The same IP is the same device, so its new port is taken;
+ *        another IP gets 409 unless it asks to take over.
  *   GET  /lookup/<node>: a registered node's recorded address; any other node is the node stand-in,
  *        at --node-host and --node-port.
  *   GET  /token/<callsign>: for the node stand-in (NodeIax) only, which checks a token call with it:
@@ -124,7 +125,7 @@ public sealed class WebStandIn : IDisposable
                 if (!int.TryParse(Text("port"), out int port) || port is < 1 or > 65535)
                     return (400, new { error = "The registration carries no valid port." });
                 string address = $"{from}:{port}";
-                if (registered.TryGetValue(node, out var was) && was != address && !takeOver)
+                if (registered.TryGetValue(node, out var was) && was[..was.LastIndexOf(':')] != from && !takeOver)
                     return (409, new { error = $"Node {node} is registered from {was}." });
                 registered[node] = address;
                 return (200, new { address });

@@ -90,8 +90,8 @@ public sealed class NodeCallTests : IDisposable
     public async Task ACallToAnyNodeCarriesTalkBothWays(string kind)
     {
         var (s, speaker, speakerWav) = Station(kind);
-        var p = kind == "node" ? NodeMode("node-pw") : AppAuth("portal-pw");
-        await s.ConnectAsync(p, Settings(), -1, -1, "2000", false);
+        var (p, settings) = (kind == "node" ? NodeMode("node-pw") : AppAuth("portal-pw"), Settings());
+        await s.ConnectAsync(p, settings, -1, -1, "2000", false);
         try
         {
             Assert.Equal(SessionState.Connected, s.State);
@@ -101,6 +101,12 @@ public sealed class NodeCallTests : IDisposable
             await Talk(s, 600);
             await Until(() => s.RxActive);
             await Quiet(s);
+            if (kind == "node")
+            {   // Connecting again binds another port; to the registry it is still this computer.
+                await s.DisconnectAsync();
+                await s.ConnectAsync(p, settings, -1, -1, "2000", true);
+                Assert.Equal("Connected to node 2000", s.StatusText);
+            }
         }
         finally
         {

@@ -4,6 +4,7 @@
  */
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using IaxTest;
 using Stubs;
 
@@ -100,12 +101,19 @@ public sealed class WebServiceTests : IDisposable
     [Fact]
     public void RegistrationFromAnotherAddressAsksBeforeTakingOver()
     {
-        Assert.True(Registrar("node-pw", null).Register(4570, true).Registered);
+        // The earlier registration comes from another IP of this machine, so from another device.
+        using (var other = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+        {
+            other.Connect(IPAddress.Loopback, web.Port);
+            string body = "{\"node\":\"1999\",\"password\":\"node-pw\",\"port\":4570}";
+            other.GetStream().Write(Encoding.ASCII.GetBytes($"POST /register HTTP/1.1\r\nContent-Length: {body.Length}\r\n\r\n{body}"));
+            Assert.StartsWith("HTTP/1.1 200", new StreamReader(other.GetStream()).ReadToEnd());
+        }
         string? asked = null;
         var no = Registrar("node-pw", q => { asked = q; return false; }).Register(4571, true);
         Assert.False(no.Registered);
-        Assert.Contains("Node 1999 is registered from 127.0.0.1:4570.", asked);
-        Assert.Equal(("127.0.0.1", 4570), NodeLookup.Find(http, Url("lookup/"), "1999"));
+        Assert.Contains("Node 1999 is registered from 127.0.0.2:4570.", asked);
+        Assert.Equal(("127.0.0.2", 4570), NodeLookup.Find(http, Url("lookup/"), "1999"));
         Assert.True(Registrar("node-pw", _ => true).Register(4571, true).Registered);
         Assert.Equal(("127.0.0.1", 4571), NodeLookup.Find(http, Url("lookup/"), "1999"));
     }
