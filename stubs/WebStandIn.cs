@@ -30,7 +30,7 @@ public sealed class WebStandIn : IDisposable
     readonly int nodePort;
     readonly object gate = new();
     readonly Dictionary<string, (string ClientId, string Token, string Node)> signedIn = new(StringComparer.OrdinalIgnoreCase);
-    readonly Dictionary<string, string> registered = [];                                     // node -> "ip:port"
+    readonly Dictionary<string, (string Host, int Port)> registered = [];
 
     public int Port { get; }
 
@@ -124,11 +124,10 @@ public sealed class WebStandIn : IDisposable
                     return (403, new { error = $"Node {Text("node")} or its password is wrong." });
                 if (!int.TryParse(Text("port"), out int port) || port is < 1 or > 65535)
                     return (400, new { error = "The registration carries no valid port." });
-                string address = $"{from}:{port}";
-                if (registered.TryGetValue(node, out var was) && was[..was.LastIndexOf(':')] != from && !takeOver)
-                    return (409, new { error = $"Node {node} is registered from {was}." });
-                registered[node] = address;
-                return (200, new { address });
+                if (registered.TryGetValue(node, out var was) && was.Host != from && !takeOver)
+                    return (409, new { error = $"Node {node} is registered from {was.Host}:{was.Port}." });
+                registered[node] = (from, port);
+                return (200, new { address = $"{from}:{port}" });
             }
             if (verb == "GET" && path.StartsWith("/lookup/"))
             {
@@ -136,7 +135,7 @@ public sealed class WebStandIn : IDisposable
                 if (wanted.Length == 0 || !wanted.All(char.IsAsciiDigit))
                     return (404, new { error = $"There is no node {wanted}." });
                 if (registered.TryGetValue(wanted, out var at))
-                    return (200, new { host = at[..at.LastIndexOf(':')], port = int.Parse(at[(at.LastIndexOf(':') + 1)..]) });
+                    return (200, new { host = at.Host, port = at.Port });
                 return (200, new { host = nodeHost, port = nodePort });
             }
             return (404, new { error = $"There is no service at {verb} {path}." });
