@@ -1367,7 +1367,7 @@ public partial class MainWindow : System.Windows.Window
         RttText.Text = connected && session.RttMs >= 0 ? $"µ-law · RTT {session.RttMs} ms" : "";
 
         // While connected, a different selected profile offers Switch instead of Connect.
-        bool otherProfile = st == SessionState.Connected && !ReferenceEquals(ProfileBox.SelectedItem, session.Profile);
+        bool otherProfile = st == SessionState.Connected && (ProfileBox.SelectedItem as NodeProfile)?.Name != session.Profile?.Name;
         UpdateModeBadge(st, otherProfile);
         var selected = ProfileBox.SelectedItem as NodeProfile;
         var caller = selected is { CallsAnyNode: true } ? selected : null;

@@ -222,10 +222,10 @@ public partial class SetupWindow : Window
             }
         }
         var dupName = rows.GroupBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
-                          .FirstOrDefault(g => g.Count() > 1);							// case-insensitive, like every other name compare
+                          .FirstOrDefault(g => g.Select(x => x.NodeDigits).Distinct().Count() > 1);	// case-insensitive, like every other name compare
         // Rows that share a name and a node pass this check; the same name with two different node
         // numbers is refused.
-        if (dupName is not null && dupName.Select(x => x.NodeDigits).Distinct().Count() > 1)
+        if (dupName is not null)
         {
             MessageBox.Show(this, $"Two schedule rows are called \"{dupName.Key}\" with different nodes."
                             + " Each net name is one podcast: give them different names.", "AllStar Desktop");
