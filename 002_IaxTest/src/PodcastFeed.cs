@@ -90,7 +90,7 @@ namespace IaxTest
             x.AppendLine("  <itunes:explicit>false</itunes:explicit>");
             x.AppendLine("  <itunes:type>episodic</itunes:type>");
             if (eps.Count > 0)
-                x.AppendLine($"  <lastBuildDate>{eps[0].Started.ToString("r", CultureInfo.InvariantCulture)}</lastBuildDate>");
+                x.AppendLine($"  <lastBuildDate>{eps[0].Started.ToUniversalTime().ToString("r", CultureInfo.InvariantCulture)}</lastBuildDate>");
             foreach (var e in eps)
             {
                 string url = Url(o, show, e.Mp3);
