@@ -3,7 +3,7 @@
  * pseudo-terminal, keeps its own end of it open, and prints the /dev/pts/N path to give the
  * program as the CYD's port. On it:
  *  - it counts the spectrum frames it receives (the format is at the top of
- *    002_IaxTest/src/CydSender.cs): a frame counts when its sync, length and checksum are right;
+ *    IaxTest/src/CydSender.cs): a frame counts when its sync, length and checksum are right;
  *  - it answers the ESP32 ROM bootloader's serial protocol (SLIP frames; SYNC, answered several
  *    times as the ROM does, SPI_ATTACH, SPI_SET_PARAMS, FLASH_BEGIN, FLASH_DATA with its checksum
  *    and sequence checked), keeps the image it is sent once its last block is in and writes it to
