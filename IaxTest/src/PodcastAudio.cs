@@ -240,7 +240,7 @@ public static class PodcastAudio
         {
             // Converts the dB shortfall to a linear factor; for example, measured -28 and target
             // -16 give +12 dB, about ×3.98.
-            float g = (float)System.Math.Pow(MaxBoost, (o.TargetLufs - measured) / 20);
+            float g = (float)System.Math.Pow(10, (o.TargetLufs - measured) / 20);
             for (int i = 0; i < x.Length; i++) x[i] *= g;
         }
         // Limiting comes after the programme gain, since that gain can push peaks past the
@@ -383,13 +383,13 @@ public static class PodcastAudio
         var v = Voiced(x, thresholdDb);
         int n = v.Length;
         // 30 frames of 20 ms each make the 600 ms gap.
-        int hop = 30; // 600 ms of quiet ends an over
+        int gapFrames = 30; // 600 ms of quiet ends an over
         var frameGain = new double[n];
         // Energies are K-weighted per frame, so their count matches `v` and an over's loudness is
         // measured like programme loudness.
         var frameEnergy = Loudness.KEnergies(x, Rate, Frame); // square sum
         // An over ends at its last voiced frame before a pause of at least
-        // hop frames, or before the end of the take.
+        // `gapFrames` frames, or before the end of the take.
         var overSpans = new System.Collections.Generic.List<(int Start, int End)>();
         for (int f = 0; f < n; )
         {
@@ -399,9 +399,9 @@ public static class PodcastAudio
             {
                 if (v[f]) { last = f; f++; continue; }
                 int q = f; while (q < n && !v[q]) q++;
-                // A gap of `hop` frames or more ends the over, and so does a gap that runs to the
+                // A gap of `gapFrames` frames or more ends the over, and so does a gap that runs to the
                 // end of the take; a shorter gap is skipped and the over continues.
-                if (q - f >= hop || q >= n) break;
+                if (q - f >= gapFrames || q >= n) break;
                 f = q;
             }
             overSpans.Add((start, last + 1));
@@ -436,7 +436,7 @@ public static class PodcastAudio
         {
             // The cut is limited to 12 dB and the boost to `MaxBoost` dB relative to the median
             // over.
-            double g = System.Math.Clamp(rawGain[s] - level, -12, MaxBoost);
+            double g = System.Math.Clamp(rawGain[s] - level, -MaxCut, MaxBoost);
             // `maxCut` is reported as a positive number of dB.
             maxBoost = System.Math.Max(maxBoost, g); maxCut = System.Math.Max(maxCut, -g);
             rawGain[s] = g;
@@ -465,7 +465,7 @@ public static class PodcastAudio
             double gg = frameGain[System.Math.Min(n - 1, i / Frame)];
             smooth = gg + (smooth - gg) * alpha;
             // The smoothed gain is in dB and is converted to a linear factor on every sample.
-            x[i] = (float)(x[i] * System.Math.Pow(MaxBoost, smooth / 20));
+            x[i] = (float)(x[i] * System.Math.Pow(10, smooth / 20));
         }
         return x;
     }
@@ -525,7 +525,7 @@ public static class PodcastAudio
     }
 
     /// <summary>Whole-buffer convenience over the sinc filter.</summary>
-    public static float[] Resample(float[] x, int fromRate = 8000, int toRate = 44100) =>
+    public static float[] Resample(float[] x, int fromRate = Rate, int toRate = OutRate) =>
         ResampleChunks(x, fromRate, toRate, int.MaxValue).SelectMany(c => c).ToArray();
 
     /// <summary>
@@ -534,7 +534,7 @@ public static class PodcastAudio
     /// whole input, so there is no seam at a chunk boundary.
     /// </summary>
     public static System.Collections.Generic.IEnumerable<float[]> ResampleChunks(
-        float[] x, int fromRate = 8000, int toRate = 44100, int chunk = 44100)
+        float[] x, int fromRate = Rate, int toRate = OutRate, int chunk = 44100)
     {
         // For 8000 to 44100 the GCD is 100, giving `up` = 441 and `down` = 80.
         int g = Gcd(fromRate, toRate), up = toRate / g, down = fromRate / g;

@@ -39,7 +39,7 @@ namespace IaxTest
 
             progress?.Invoke("Podcast: evening out the audio...");
             short[] pcm = WavFile.Read(wavPath, out int rate);
-            if (rate != 8000)
+            if (rate != PodcastAudio.Rate)
                 throw new InvalidDataException($"Recordings are 8000 Hz; this one is {rate} Hz.");
             // 8000 * 5 is 40,000 samples, which is five seconds at the required 8000 Hz rate;
             // shorter input is refused before any processing.
@@ -62,14 +62,14 @@ namespace IaxTest
             // the blocks one at a time and returns the encoded length in seconds.
             encode ??= (path, chunks, kbps) =>
             {
-                using var enc = new Mp3Writer(path, 44100, kbps);
+                using var enc = new Mp3Writer(path, PodcastAudio.OutRate, kbps);
                 foreach (float[] block in chunks)
                     enc.Write(block);
                 enc.Finish();
                 return enc.Seconds;
             };
             double seconds = encode(mp3Path,
-                PodcastAudio.ResampleChunks(audio, 8000, 44100, 44100),
+                PodcastAudio.ResampleChunks(audio, PodcastAudio.Rate, PodcastAudio.OutRate, 44100),
                 o.Mp3Kbps);
 
             string title = info.Title.Length > 0 ? info.Title : info.DefaultTitle();
