@@ -442,11 +442,10 @@ internal sealed class ControlHeadFace : SkinFace
         // not as digits.
         foreach (var key in new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "CLR", "0", "ENT" })
         {
-            var k = key;
             var button = Rubber(key, 18, key == "CLR" ? "Clear node number" : key == "ENT" ? "Enter: link" : key);
             button.Margin = new Thickness(4);
             button.Height = KeyHeight;
-            button.Click += (_, _) => RaiseKeypad(k);
+            button.Click += (_, _) => RaiseKeypad(key);
             keypad.Children.Add(button);
         }
 
@@ -983,7 +982,7 @@ internal sealed class ControlHeadFace : SkinFace
 
             // The status strip: tags on the left, roundtrip on the right.
             var tagRow = new StackPanel { Orientation = Orientation.Horizontal };
-            // Same six chip names as the full face. The Tag method below indexes this table
+            // Same six chip names as the full face. The SetTag method below indexes this table
             // directly, so only these names may be passed to it.
             foreach (var item in new[] { "MODE", "REG", "FD", "FS", "MON", "TX" })
             {
@@ -1022,16 +1021,16 @@ internal sealed class ControlHeadFace : SkinFace
 
             // Seven rows with row 3 as the star row, so the spectrum takes the height left after
             // the fixed rows. This matches the full panel minus the band marks and the level line.
-            var panelNums = new Grid();
+            var panel = new Grid();
             for (var i = 0; i < 7; i++)
             {
-                panelNums.RowDefinitions.Add(new RowDefinition { Height = i == 3 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+                panel.RowDefinitions.Add(new RowDefinition { Height = i == 3 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
             }
-            Put(panelNums, topRow, 0); Put(panelNums, nameRow, 1); Put(panelNums, sub, 2);
+            Put(panel, topRow, 0); Put(panel, nameRow, 1); Put(panel, sub, 2);
             Spectrum.Margin = new Thickness(0, 4, 0, 0);
-            Put(panelNums, Spectrum, 3);
-            Put(panelNums, MeterRow("RX", rx, rxDb), 4); Put(panelNums, MeterRow("MIC", mic, micDb), 5);
-            Put(panelNums, new Border
+            Put(panel, Spectrum, 3);
+            Put(panel, MeterRow("RX", rx, rxDb), 4); Put(panel, MeterRow("MIC", mic, micDb), 5);
+            Put(panel, new Border
             {
                 BorderBrush = LcdLine, BorderThickness = new Thickness(0, 1, 0, 0),
                 Padding = new Thickness(0, 3, 0, 0), Margin = new Thickness(0, 4, 0, 0), Child = labelRow,
@@ -1041,7 +1040,7 @@ internal sealed class ControlHeadFace : SkinFace
             {
                 CornerRadius = new CornerRadius(10), BorderBrush = Edge, BorderThickness = new Thickness(3),
                 Background = DotBackground("#06202C", "#178CDCFF"), Padding = new Thickness(12, 8, 12, 6),
-                Child = panelNums,
+                Child = panel,
                 Effect = new DropShadowEffect { Color = K("#5FD4FF"), BlurRadius = 6, ShadowDepth = 0, Opacity = 0.35 },
             };
 
@@ -1289,10 +1288,10 @@ internal sealed class ControlHeadFace : SkinFace
                 pttLabel.Text = label;
             }
 
-            var labelText = time.ToUpperInvariant();   // caps belong to the control, not the line
-            if (pttTime.Text != labelText)
+            var timeText = time.ToUpperInvariant();   // caps belong to the control, not the line
+            if (pttTime.Text != timeText)
             {
-                pttTime.Text = labelText;
+                pttTime.Text = timeText;
             }
         }
 
@@ -1302,12 +1301,12 @@ internal sealed class ControlHeadFace : SkinFace
         /// </summary>
         public override void Show(FaceState s)
         {
-            Tag("MODE", s.ModeTag.Length > 0, s.ModeTag.Length > 0 ? s.ModeTag : "MODE");
-            Tag("REG", s.Registered);
-            Tag("FD", s.FullDuplex);
-            Tag("FS", s.Footswitch);
-            Tag("MON", s.MonitorOnly, null, LcdAmber);
-            Tag("TX", s.Keyed, null, LcdRed);
+            SetTag("MODE", s.ModeTag.Length > 0, s.ModeTag.Length > 0 ? s.ModeTag : "MODE");
+            SetTag("REG", s.Registered);
+            SetTag("FD", s.FullDuplex);
+            SetTag("FS", s.Footswitch);
+            SetTag("MON", s.MonitorOnly, null, LcdAmber);
+            SetTag("TX", s.Keyed, null, LcdRed);
             if (rtt.Text != s.Rtt)
             {
                 rtt.Text = s.Rtt;
@@ -1342,7 +1341,7 @@ internal sealed class ControlHeadFace : SkinFace
         /// Unlike the full face's SetTag, this indexes the table directly. A name outside the six
         /// chips throws KeyNotFoundException instead of returning.
         /// </summary>
-        private void Tag(string t, bool on, string? text = null, SolidColorBrush? color = null)
+        private void SetTag(string t, bool on, string? text = null, SolidColorBrush? color = null)
         {
             var tag = tags[t];
             Border stamp = tag.Tag;

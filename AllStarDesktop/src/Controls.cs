@@ -163,7 +163,7 @@ public sealed class LedMeter : FrameworkElement
     {
         double w = ActualWidth, h = ActualHeight;
         if (w < 10) return;
-        double seg = w / Segs, gap = Math.Max(1, seg - 2);
+        double seg = w / Segs, segWidth = Math.Max(1, seg - 2);
         // Db at or below -60 lights nothing; -30 lights round(30/60×40) = 20 segments; values
         // above 0 light all of them.
         int lit = Db <= -60 ? 0 : (int)Math.Round((Db + 60) / 60 * Segs);
@@ -171,9 +171,9 @@ public sealed class LedMeter : FrameworkElement
         {
             // Each segment is coloured by the level at its centre: segments 36–39 are high, 27–35
             // are mid and 0–26 are low.
-            double seg_db = -60 + (i + 0.5) * (60.0 / Segs);
-            Brush on = seg_db > -6 ? (HighBrush ?? Pal.Red) : seg_db > -20 ? (MidBrush ?? Pal.Amber) : (LowBrush ?? Pal.Green);
-            dc.DrawRoundedRectangle(i >= lit ? (OffBrush ?? Pal.Off) : on, null, new Rect(i * seg, 3, gap, h - 6), 2, 2);
+            double segDb = -60 + (i + 0.5) * (60.0 / Segs);
+            Brush on = segDb > -6 ? (HighBrush ?? Pal.Red) : segDb > -20 ? (MidBrush ?? Pal.Amber) : (LowBrush ?? Pal.Green);
+            dc.DrawRoundedRectangle(i >= lit ? (OffBrush ?? Pal.Off) : on, null, new Rect(i * seg, 3, segWidth, h - 6), 2, 2);
         }
         if (ShowTarget)
         {

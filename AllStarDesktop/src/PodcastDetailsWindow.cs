@@ -27,7 +27,7 @@ internal sealed class PodcastDetailsWindow : Window
     /// Stays empty until Save rejects the address; the window closes on success, so it is never
     /// cleared.
     /// </summary>
-    private readonly TextBlock error = new() { Foreground = (Brush)Pal.Red, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+    private readonly TextBlock error = new() { Foreground = Pal.Red, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
 
     public PodcastDetailsWindow(Window owner, RecordingSettings rec, string callsign, string why)
     {
