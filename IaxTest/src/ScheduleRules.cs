@@ -18,7 +18,7 @@ public static class ScheduleRules
     /// Decides what to do about one schedule entry.
     /// </summary>
     public static ScheduleAction Decide(bool connected, bool changing, bool onTarget,
-        bool oneNode, bool keyed, NodeProfile? profile, NodeProfile? connectedProfile, string whenBusy)
+        bool callsAnyNode, bool keyed, NodeProfile? profile, NodeProfile? connectedProfile, string whenBusy)
     {
         // This check comes first, so being on target gives RecordHere even while changing or
         // keyed.
@@ -52,8 +52,8 @@ public static class ScheduleRules
             return ScheduleAction.SkipBusy;
         }
 
-        // Even with whenBusy "Switch", a false oneNode still gives SkipBusy.
-        if (!oneNode)
+        // Even with whenBusy "Switch", a false callsAnyNode still gives SkipBusy.
+        if (!callsAnyNode)
         {
             return ScheduleAction.SkipBusy;
         }

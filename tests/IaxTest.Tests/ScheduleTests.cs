@@ -78,12 +78,12 @@ public class ScheduleTests
     [InlineData(true, false, false, true, null, "app", "Switch", ScheduleAction.Switch)]      // the connected node's profile
     [InlineData(true, false, true, true, "iax", "iax", "switch", ScheduleAction.SkipIaxProfile)] // keyed but nothing usable
     [InlineData(true, false, true, true, "app", "iax", "switch", ScheduleAction.Wait)]        // keyed
-    public void DecideChecksInOrder(bool connected, bool changing, bool keyed, bool oneNode,
+    public void DecideChecksInOrder(bool connected, bool changing, bool keyed, bool callsAnyNode,
         string? profile, string? connectedProfile, string whenBusy, ScheduleAction expected)
     {
         NodeProfile? P(string? name) => name switch { "iax" => Iax, "app" => App, _ => null };
         Assert.Equal(expected, ScheduleRules.Decide(connected, changing, onTarget: expected == ScheduleAction.RecordHere,
-            oneNode, keyed, P(profile), P(connectedProfile), whenBusy));
+            callsAnyNode, keyed, P(profile), P(connectedProfile), whenBusy));
     }
 
     [Fact]
