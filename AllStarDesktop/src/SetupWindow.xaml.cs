@@ -1049,9 +1049,9 @@ public partial class SetupWindow : Window
         string device = MicBox.SelectedItem as string;
         // "" asks for the Windows default device; a null result means the device wasn't found, and
         // the level is shown as unknown.
-        var now = WinMicLevel.Get(device is { } d && d != "Windows default" ? d : "");
-        CurrentLevelText.Text = now is { } nowLevel
-            ? $"Current Windows recording level for {nowLevel.Name}: {nowLevel.Percent}%{(nowLevel.Muted ? " (MUTED)" : "")}."
+        var reading = WinMicLevel.Get(device is { } d && d != "Windows default" ? d : "");
+        CurrentLevelText.Text = reading is { } level
+            ? $"Current Windows recording level for {level.Name}: {level.Percent}%{(level.Muted ? " (MUTED)" : "")}."
             : "Current Windows recording level: unknown (device not found).";
     }
 }

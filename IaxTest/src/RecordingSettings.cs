@@ -99,8 +99,8 @@ public sealed class RecordingSettings
         // selected profile.
         if (net is not null && net.Profile.Length > 0)
         {
-            var by = profiles.FirstOrDefault(p => p.Name == net.Profile);
-            if (by is not null) return by;
+            var named = profiles.FirstOrDefault(p => p.Name == net.Profile);
+            if (named is not null) return named;
         }
         if (ScheduleProfile.Length <= 0) return selected;
         return profiles.FirstOrDefault(p => p.Name == ScheduleProfile) ?? selected;
