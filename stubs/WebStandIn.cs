@@ -1,7 +1,7 @@
 /*
- * STAND-IN for the AllStarLink web services that the library's WtAuth, NodeRegistrar and NodeLookup
+ * STAND-IN for the AllStarLink web services that the library's AppAuthClient, NodeRegistrar and NodeLookup
  * use. A small HTTP/1.1 server on 127.0.0.1 (--port, 0 = a free one, which Port gives), one plain
- * JSON request and answer per connection, in the formats documented at the top of WtAuth.cs,
+ * JSON request and answer per connection, in the formats documented at the top of AppAuthClient.cs,
  * NodeRegistrar.cs and NodeLookup.cs:
  *   POST /appauth/request and POST /portal: the sign-in. It gives a fresh token for --callsign with
  *        --password and refuses any other pair. The client id that signed in last holds the

@@ -526,9 +526,9 @@ public partial class SetupWindow : Window
         // AppAuth is checked first, then node mode; anything else, including no profile, selects
         // the IAX entry.
         SelectTag(KindBox, p?.IsAppAuth == true ? "appauth" : p?.IsNodeMode == true ? "node" : "iax");
-        // The saved method goes through WtMethods.Parse and Key; a key with no item in MethodBox
+        // The saved method goes through AppAuthMethods.Parse and Key; a key with no item in MethodBox
         // falls back to its first item, "auto".
-        SelectTag(MethodBox, WtMethods.Key(WtMethods.Parse(p?.SignInMethod)));
+        SelectTag(MethodBox, AppAuthMethods.Key(AppAuthMethods.Parse(p?.SignInMethod)));
         PortalBox.Password = "";
         SignInResult.Text = "";
         LocalAddressBox.Text = p?.LocalAddress ?? "";
@@ -833,7 +833,7 @@ public partial class SetupWindow : Window
         }
         TestSignInButton.IsEnabled = false;
         SignInResult.Text = "Signing in...";
-        var method = WtMethods.Parse(p.SignInMethod);
+        var method = AppAuthMethods.Parse(p.SignInMethod);
         // The client ID is obtained on the UI thread before the worker starts.
         string clientId = s.EnsureClientId();
         var notes = new List<string>();
@@ -843,16 +843,16 @@ public partial class SetupWindow : Window
         {
             try
             {
-                using var http = new HttpWtHttp(Session.ClientName.Replace(" ", "") + "/"
+                using var http = new WebServiceClient(Session.ClientName.Replace(" ", "") + "/"
                                                 + Session.ClientVersion + " (Windows)", 10000);
-                var auth = new WtAuth(http, clientId, notes.Add, null,
+                var auth = new AppAuthClient(http, clientId, notes.Add, null,
                                       Session.AppAuthRequestUrl, Session.AppAuthPortalUrl);
                 // The success message names the method the returned token reports, which is not
                 // necessarily the one picked in the box.
                 var token = auth.SignIn(callsign, password, node, auth.Order(method));
-                return $"✓ Signed in with {WtMethods.Label(token.Method)} as {callsign}. (A test: the token isn't used for a call.)";
+                return $"✓ Signed in with {AppAuthMethods.Label(token.Method)} as {callsign}. (A test: the token isn't used for a call.)";
             }
-            catch (WtAuthException wx) { return "✗ " + wx.Message; }
+            catch (AppAuthException wx) { return "✗ " + wx.Message; }
             catch (Exception ex) { return "✗ " + ex.Message; }
         });
         if (s.SpeakEvents != "off")
@@ -886,7 +886,7 @@ public partial class SetupWindow : Window
         {
             try
             {
-                using var http = new HttpWtHttp(Session.ClientName.Replace(" ", "") + "/"
+                using var http = new WebServiceClient(Session.ClientName.Replace(" ", "") + "/"
                                                 + Session.ClientVersion + " (Windows)", 10000);
                 int port;
                 // Binding to port 0 lets the system pick a free UDP port; that port number is read

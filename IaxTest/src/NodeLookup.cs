@@ -4,17 +4,17 @@
  *   200 {"host":"<host or ip>","port":4569}
  *   anything else {"error":"<sentence>"}
  * A node the service doesn't know, or an answer without an address, throws an
- * InvalidOperationException with a sentence to show; network failures throw as HttpWtHttp's do.
+ * InvalidOperationException with a sentence to show; network failures throw as WebServiceClient's do.
  */
 namespace IaxTest;
 
 public static class NodeLookup
 {
-    public static (string Host, int Port) Find(HttpWtHttp http, string url, string node)
+    public static (string Host, int Port) Find(WebServiceClient http, string url, string node)
     {
         var (status, answer) = http.Send(url + Uri.EscapeDataString(node), null);
-        string host = HttpWtHttp.Field(answer, "host"), error = HttpWtHttp.Field(answer, "error");
-        if (status != 200 || host.Length == 0 || !int.TryParse(HttpWtHttp.Field(answer, "port"), out int port))
+        string host = WebServiceClient.Field(answer, "host"), error = WebServiceClient.Field(answer, "error");
+        if (status != 200 || host.Length == 0 || !int.TryParse(WebServiceClient.Field(answer, "port"), out int port))
             throw new InvalidOperationException(error.Length > 0 ? error : $"The lookup of node {node} failed (HTTP {status}).");
         return (host, port);
     }

@@ -16,7 +16,7 @@ namespace IaxTest;
 
 public sealed record RegisterResult(bool Registered, string Message);
 
-public sealed class NodeRegistrar(string node, string password, HttpWtHttp http, Action<string> log,
+public sealed class NodeRegistrar(string node, string password, WebServiceClient http, Action<string> log,
                                   Func<string, bool>? confirmOtherDevice, string url)
 {
     public RegisterResult Register(int udpPort, bool checkAddress)
@@ -31,7 +31,7 @@ public sealed class NodeRegistrar(string node, string password, HttpWtHttp http,
             {
                 return Result(false, $"Could not reach the registration service: {ex.Message}");
             }
-            string error = HttpWtHttp.Field(answer, "error"), address = HttpWtHttp.Field(answer, "address");
+            string error = WebServiceClient.Field(answer, "error"), address = WebServiceClient.Field(answer, "address");
             if (status == 409 && !takeOver)
             {
                 log($"Registration: {error}");

@@ -4,7 +4,7 @@
  * retries included, with the connection's IAX2 socket already bound (IaxLocalPort). IAX user
  * profiles call their own node directly. The two that call any node ask the AllStarLink services
  * first (each at its settable address, AppAuthRequestUrl and the others): App Authentication signs
- * the callsign in (WtAuth) and calls as the callsign with the token as the secret; node mode
+ * the callsign in (AppAuthClient) and calls as the callsign with the token as the secret; node mode
  * registers this PC as the profile's node on the IAX2 socket's port (NodeRegistrar) and calls as
  * that node number, with the node password as the secret. Both then look up the called node's
  * address (NodeLookup). A monitor-only link is the same call; the session keeps PTT off for it.
@@ -30,7 +30,7 @@ public sealed partial class Session
         {
             return await Task.Run(() =>
             {
-                using var http = new HttpWtHttp(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", 10000);
+                using var http = new WebServiceClient(ClientName.Replace(" ", "") + "/" + ClientVersion + " (Windows)", 10000);
                 string user, secret;
                 if (p.IsNodeMode)
                 {
@@ -46,14 +46,14 @@ public sealed partial class Session
                 else
                 {
                     user = p.CallerId.Trim().ToUpperInvariant();
-                    var auth = new WtAuth(http, s.ClientId, Log, ConfirmOtherDevice, AppAuthRequestUrl, AppAuthPortalUrl);
-                    secret = auth.SignIn(user, p.Secret, called, auth.Order(WtMethods.Parse(p.SignInMethod))).Token;
+                    var auth = new AppAuthClient(http, s.ClientId, Log, ConfirmOtherDevice, AppAuthRequestUrl, AppAuthPortalUrl);
+                    secret = auth.SignIn(user, p.Secret, called, auth.Order(AppAuthMethods.Parse(p.SignInMethod))).Token;
                 }
                 var (host, port) = NodeLookup.Find(http, NodeLookupUrl, called);
                 return new CallPlan(host, port, user, secret, p.CallerId, called, ReconnectPlan.PublicNode);
             });
         }
-        catch (Exception e) when (e is WtAuthException or InvalidOperationException or HttpRequestException or IOException or OperationCanceledException)
+        catch (Exception e) when (e is AppAuthException or InvalidOperationException or HttpRequestException or IOException or OperationCanceledException)
         {
             callProblem = $"{what}: {e.Message.TrimEnd('.')}";
             return null;

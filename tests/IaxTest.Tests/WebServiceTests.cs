@@ -1,5 +1,5 @@
 /*
- * The AllStarLink web services as the library uses them (WtAuth, NodeRegistrar, NodeLookup), against
+ * The AllStarLink web services as the library uses them (AppAuthClient, NodeRegistrar, NodeLookup), against
  * the web stand-in: sign-in, its method order, registration, and another device holding either.
  */
 using System.Net;
@@ -17,7 +17,7 @@ public sealed class WebServiceTests : IDisposable
         "callsign" => "N0CALL", "password" => "portal-pw", "node" => "1999", "node-password" => "node-pw",
         "node-host" => "127.0.0.1", "node-port" => "4999", _ => dflt,
     });
-    readonly HttpWtHttp http = new("AllStarDesktop/test", 2000);
+    readonly WebServiceClient http = new("AllStarDesktop/test", 2000);
     readonly List<string> log = [];
 
     string Url(string path) => $"http://127.0.0.1:{web.Port}/{path}";
@@ -31,7 +31,7 @@ public sealed class WebServiceTests : IDisposable
         return $"http://127.0.0.1:{port}/";
     }
 
-    WtAuth Auth(string clientId, Func<string, bool>? confirm, string? requestUrl = null, string? portalUrl = null) =>
+    AppAuthClient Auth(string clientId, Func<string, bool>? confirm, string? requestUrl = null, string? portalUrl = null) =>
         new(http, clientId, log.Add, confirm, requestUrl ?? Url("appauth/request"), portalUrl ?? Url("portal"));
 
     NodeRegistrar Registrar(string password, Func<string, bool>? confirm) =>
@@ -41,43 +41,43 @@ public sealed class WebServiceTests : IDisposable
     public void SignInGivesATokenAndStopsAtAWrongPassword()
     {
         var auth = Auth("client-a", null, portalUrl: DeadUrl());
-        var token = auth.SignIn("N0CALL", "portal-pw", "2000", auth.Order(WtMethods.Parse("auto")));
-        Assert.Equal(WtMethod.Request, token.Method);
+        var token = auth.SignIn("N0CALL", "portal-pw", "2000", auth.Order(AppAuthMethods.Parse("auto")));
+        Assert.Equal(AppAuthMethod.Request, token.Method);
         Assert.NotEmpty(token.Token);
         // A refusal is final: the unreachable portal is not tried, so the service's sentence is the message.
-        var refused = Assert.Throws<WtAuthException>(() => auth.SignIn("N0CALL", "wrong", "2000", auth.Order(WtMethod.Auto)));
+        var refused = Assert.Throws<AppAuthException>(() => auth.SignIn("N0CALL", "wrong", "2000", auth.Order(AppAuthMethod.Auto)));
         Assert.Equal("The callsign or password is wrong.", refused.Message);
     }
 
     [Fact]
     public void SignInTriesTheMethodsInOrder()
     {
-        Assert.Equal(WtMethod.Portal, WtMethods.Parse("Portal"));
-        Assert.Equal(WtMethod.Auto, WtMethods.Parse(null));
-        Assert.Equal("auto", WtMethods.Key(WtMethods.Parse("no such way")));
+        Assert.Equal(AppAuthMethod.Portal, AppAuthMethods.Parse("Portal"));
+        Assert.Equal(AppAuthMethod.Auto, AppAuthMethods.Parse(null));
+        Assert.Equal("auto", AppAuthMethods.Key(AppAuthMethods.Parse("no such way")));
         var auth = Auth("client-a", null, requestUrl: DeadUrl());
-        Assert.Equal([WtMethod.Request, WtMethod.Portal], auth.Order(WtMethod.Auto));
-        Assert.Equal([WtMethod.Portal, WtMethod.Request], auth.Order(WtMethod.Portal));
+        Assert.Equal([AppAuthMethod.Request, AppAuthMethod.Portal], auth.Order(AppAuthMethod.Auto));
+        Assert.Equal([AppAuthMethod.Portal, AppAuthMethod.Request], auth.Order(AppAuthMethod.Portal));
         // The sign-in service can't be reached, so the token comes from the portal and says so.
-        Assert.Equal(WtMethod.Portal, auth.SignIn("N0CALL", "portal-pw", "2000", auth.Order(WtMethod.Auto)).Method);
+        Assert.Equal(AppAuthMethod.Portal, auth.SignIn("N0CALL", "portal-pw", "2000", auth.Order(AppAuthMethod.Auto)).Method);
         Assert.Contains(log, l => l.Contains("could not be reached"));
-        var none = Assert.Throws<WtAuthException>(() => auth.SignIn("N0CALL", "portal-pw", "2000", [WtMethod.Request]));
+        var none = Assert.Throws<AppAuthException>(() => auth.SignIn("N0CALL", "portal-pw", "2000", [AppAuthMethod.Request]));
         Assert.StartsWith("Could not sign in: the sign-in service could not be reached", none.Message);
     }
 
     [Fact]
     public void SignInOnAnotherDeviceAsksBeforeTakingOver()
     {
-        Auth("client-a", null).SignIn("N0CALL", "portal-pw", "2000", [WtMethod.Request]);
-        Assert.Throws<WtAuthException>(() => Auth("client-b", null).SignIn("N0CALL", "portal-pw", "2000", [WtMethod.Request]));
+        Auth("client-a", null).SignIn("N0CALL", "portal-pw", "2000", [AppAuthMethod.Request]);
+        Assert.Throws<AppAuthException>(() => Auth("client-b", null).SignIn("N0CALL", "portal-pw", "2000", [AppAuthMethod.Request]));
         string? asked = null;
-        var no = Assert.Throws<WtAuthException>(() =>
-            Auth("client-b", q => { asked = q; return false; }).SignIn("N0CALL", "portal-pw", "2000", [WtMethod.Request]));
+        var no = Assert.Throws<AppAuthException>(() =>
+            Auth("client-b", q => { asked = q; return false; }).SignIn("N0CALL", "portal-pw", "2000", [AppAuthMethod.Request]));
         Assert.Contains("Another device is signed in as N0CALL.", asked);
         Assert.Contains("left there", no.Message);
-        Assert.NotEmpty(Auth("client-b", _ => true).SignIn("N0CALL", "portal-pw", "2000", [WtMethod.Request]).Token);
+        Assert.NotEmpty(Auth("client-b", _ => true).SignIn("N0CALL", "portal-pw", "2000", [AppAuthMethod.Request]).Token);
         // Client b holds it now, so client a is the other device.
-        Assert.Throws<WtAuthException>(() => Auth("client-a", null).SignIn("N0CALL", "portal-pw", "2000", [WtMethod.Request]));
+        Assert.Throws<AppAuthException>(() => Auth("client-a", null).SignIn("N0CALL", "portal-pw", "2000", [AppAuthMethod.Request]));
     }
 
     [Fact]

@@ -9,11 +9,11 @@ using System.Text.Json;
 
 namespace IaxTest;
 
-public sealed class HttpWtHttp : IDisposable
+public sealed class WebServiceClient : IDisposable
 {
     readonly HttpClient client;
 
-    public HttpWtHttp(string userAgent, int timeoutMs)
+    public WebServiceClient(string userAgent, int timeoutMs)
     {
         client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeoutMs) };
         client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent);

@@ -10,52 +10,52 @@
  *                                   "takeOver":true
  *   401 or 403 {"error":"<sentence>"}  refused (a wrong callsign or password): no other way is tried
  * A way that can't be reached, or answers anything else, gives way to the next one; when none is
- * left, SignIn throws a WtAuthException naming what each said.
+ * left, SignIn throws an AppAuthException naming what each said.
  */
 namespace IaxTest;
 
-public enum WtMethod { Auto, Request, Portal }
-public sealed record WtToken(string Token, WtMethod Method);
-public sealed class WtAuthException(string message) : Exception(message);
+public enum AppAuthMethod { Auto, Request, Portal }
+public sealed record AppAuthToken(string Token, AppAuthMethod Method);
+public sealed class AppAuthException(string message) : Exception(message);
 
-public static class WtMethods
+public static class AppAuthMethods
 {
-    static readonly WtMethod[] All = Enum.GetValues<WtMethod>();
+    static readonly AppAuthMethod[] All = Enum.GetValues<AppAuthMethod>();
 
     /// <summary>The method with this key; null, "" and unknown keys give Auto.</summary>
-    public static WtMethod Parse(string? key) =>
+    public static AppAuthMethod Parse(string? key) =>
         All.FirstOrDefault(m => Key(m).Equals(key?.Trim(), StringComparison.OrdinalIgnoreCase));
 
-    public static string Key(WtMethod m) => m switch
+    public static string Key(AppAuthMethod m) => m switch
     {
-        WtMethod.Request => "request",
-        WtMethod.Portal => "portal",
+        AppAuthMethod.Request => "request",
+        AppAuthMethod.Portal => "portal",
         _ => "auto",
     };
 
-    public static string Label(WtMethod m) => m switch
+    public static string Label(AppAuthMethod m) => m switch
     {
-        WtMethod.Request => "the sign-in service",
-        WtMethod.Portal => "the portal",
+        AppAuthMethod.Request => "the sign-in service",
+        AppAuthMethod.Portal => "the portal",
         _ => "automatic choice",
     };
 }
 
-public sealed class WtAuth(HttpWtHttp http, string clientId, Action<string> log, Func<string, bool>? confirmOtherDevice,
+public sealed class AppAuthClient(WebServiceClient http, string clientId, Action<string> log, Func<string, bool>? confirmOtherDevice,
                            string requestUrl, string portalUrl)
 {
     /// <summary>The ways to try: the chosen one first, then the others; Auto tries them all in their
     /// usual order.</summary>
-    public IReadOnlyList<WtMethod> Order(WtMethod m) => m == WtMethod.Auto ? Ways : [m, .. Ways.Where(x => x != m)];
+    public IReadOnlyList<AppAuthMethod> Order(AppAuthMethod m) => m == AppAuthMethod.Auto ? Ways : [m, .. Ways.Where(x => x != m)];
 
-    static readonly WtMethod[] Ways = [WtMethod.Request, WtMethod.Portal];
+    static readonly AppAuthMethod[] Ways = [AppAuthMethod.Request, AppAuthMethod.Portal];
 
-    public WtToken SignIn(string callsign, string password, string node, IReadOnlyList<WtMethod> order)
+    public AppAuthToken SignIn(string callsign, string password, string node, IReadOnlyList<AppAuthMethod> order)
     {
         var problems = new List<string>();
         foreach (var method in order)
         {
-            string url = method == WtMethod.Portal ? portalUrl : requestUrl;
+            string url = method == AppAuthMethod.Portal ? portalUrl : requestUrl;
             bool takeOver = false;
             while (true)
             {
@@ -64,31 +64,31 @@ public sealed class WtAuth(HttpWtHttp http, string clientId, Action<string> log,
                 try { (status, answer) = http.Send(url, new { callsign, password, node, clientId, takeOver }); }
                 catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
                 {
-                    problems.Add($"{WtMethods.Label(method)} could not be reached ({ex.Message})");
+                    problems.Add($"{AppAuthMethods.Label(method)} could not be reached ({ex.Message})");
                     log($"Sign-in: {problems[^1]}.");
                     break;
                 }
-                string token = HttpWtHttp.Field(answer, "token"), error = HttpWtHttp.Field(answer, "error");
+                string token = WebServiceClient.Field(answer, "token"), error = WebServiceClient.Field(answer, "error");
                 if (status == 200 && token.Length > 0)
                 {
-                    log($"Sign-in: signed in as {callsign} with {WtMethods.Label(method)}.");
-                    return new WtToken(token, method);
+                    log($"Sign-in: signed in as {callsign} with {AppAuthMethods.Label(method)}.");
+                    return new AppAuthToken(token, method);
                 }
                 if (status == 409 && !takeOver)
                 {
                     log($"Sign-in: {error}");
                     if (confirmOtherDevice?.Invoke($"{error} Sign in on this computer instead?") != true)
-                        throw new WtAuthException($"{error} The sign-in was left there.");
+                        throw new AppAuthException($"{error} The sign-in was left there.");
                     takeOver = true;
                     continue;
                 }
                 if (status is 401 or 403)
-                    throw new WtAuthException(error.Length > 0 ? error : $"The sign-in was refused (HTTP {status}).");
-                problems.Add($"{WtMethods.Label(method)} answered HTTP {status}{(error.Length > 0 ? ": " + error : "")}");
+                    throw new AppAuthException(error.Length > 0 ? error : $"The sign-in was refused (HTTP {status}).");
+                problems.Add($"{AppAuthMethods.Label(method)} answered HTTP {status}{(error.Length > 0 ? ": " + error : "")}");
                 log($"Sign-in: {problems[^1]}.");
                 break;
             }
         }
-        throw new WtAuthException($"Could not sign in: {string.Join("; ", problems)}.");
+        throw new AppAuthException($"Could not sign in: {string.Join("; ", problems)}.");
     }
 }
