@@ -41,8 +41,8 @@ public sealed class AppSettings
     public int TxTimeout { get; set; } = 60;
     public string DtmfMethod { get; set; } = "rpt";
     public List<FavoriteNode> Favorites { get; set; } = new();
-    public string SpectrumSource { get; set; } = DafSpectrum.FromDownlink;
-    public string SpectrumView { get; set; } = DafSpectrum.DayView;
+    public string SpectrumSource { get; set; } = SpectrumAnalyzer.FromDownlink;
+    public string SpectrumView { get; set; } = SpectrumAnalyzer.BarsView;
     // Which channel events the screen reader reads aloud.
     public string SpeakEvents { get; set; } = "keys";
     // Soft tones marking state the text also carries. On by default.

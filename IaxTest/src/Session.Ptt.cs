@@ -62,7 +62,7 @@ public sealed partial class Session
     Timer? devicePoll;
 
     volatile SpeechLevel? levelCheck;
-    readonly DafSpectrum spectrum = new();
+    readonly SpectrumAnalyzer spectrum = new();
 
     void TakePttSettings(AppSettings s, int playIdx, int micIdx)
     {
@@ -184,7 +184,7 @@ public sealed partial class Session
     public double? FinishLevelCheck() =>
         Interlocked.Exchange(ref levelCheck, null) is { SpeechSeconds: >= 2 } heard ? heard.RmsDb : null;
 
-    public string SpectrumSource { get; set; } = DafSpectrum.FromDownlink;
+    public string SpectrumSource { get; set; } = SpectrumAnalyzer.FromDownlink;
     /// <summary>"mic" shows the mic; "auto" (any other value but "rx") the mic while keyed.</summary>
     public bool SpectrumIsMic => SpectrumSource == "mic" || SpectrumSource != "rx" && Keyed;
     public (double[] Smoothed, double[] Raw) CurrentSpectrum => spectrum.Current;
@@ -201,9 +201,9 @@ public sealed partial class Session
     /// <summary>
     /// About 5 s of the mic through the transmit path and µ-law, as a node would get it, saved as
     /// mictest.wav and played back. Runs only while no connection does. warn is for the mic side,
-    /// warn2 for saving and playback; cancelling, or a device that cannot be opened, gives Cancelled.
+    /// warnPlayback for saving and playback; cancelling, or a device that cannot be opened, gives Cancelled.
     /// </summary>
-    public Task<MicTest.Result> RunMicTestAsync(Action<string> warn, Action<string> warn2, Action<double> levelDb,
+    public Task<MicTest.Result> RunMicTestAsync(Action<string> warn, Action<string> warnPlayback, Action<double> levelDb,
         Action<string> state, CancellationToken ct)
     {
         if (life != null)
@@ -211,12 +211,12 @@ public sealed partial class Session
             warn("Hang up first: the mic test needs the microphone to itself.");
             return Task.FromResult(new MicTest.Result { Cancelled = true });
         }
-        return Task.Run(() => MicTestAsync(warn, warn2, levelDb, state, ct));
+        return Task.Run(() => MicTestAsync(warn, warnPlayback, levelDb, state, ct));
     }
 
     const int MicTestFrames = 250;
 
-    async Task<MicTest.Result> MicTestAsync(Action<string> warn, Action<string> warn2, Action<double> levelDb,
+    async Task<MicTest.Result> MicTestAsync(Action<string> warn, Action<string> warnPlayback, Action<double> levelDb,
         Action<string> state, CancellationToken ct)
     {
         var saved = gainGiven && volumeGiven && lowCutGiven && micIdxGiven != null ? null : AppSettings.Load();
@@ -273,7 +273,7 @@ public sealed partial class Session
                 using var wav = new WavWriter(path = Path.Combine(dir, "mictest.wav"));
                 foreach (var f in sent) wav.Write(f);
             }
-            catch (Exception e) { warn2("The mic test's WAV could not be saved: " + e.Message); path = ""; }
+            catch (Exception e) { warnPlayback("The mic test's WAV could not be saved: " + e.Message); path = ""; }
 
             string reason = sent.Count == 0 ? "the microphone gave no sound" : output == null ? "there is no loudspeaker to play it on" : "";
             if (reason.Length == 0)
@@ -290,7 +290,7 @@ public sealed partial class Session
                 while (pace.ElapsedMilliseconds < sent.Count * 20L && !ct.IsCancellationRequested) await Task.Delay(5, CancellationToken.None);
                 if (ct.IsCancellationRequested) return new MicTest.Result { Cancelled = true };
             }
-            else warn2("The mic test was not played back: " + reason + ".");
+            else warnPlayback("The mic test was not played back: " + reason + ".");
             return MicTest.Judge(heard, gainDb) with
             {
                 Live = reason.Length == 0, Reason = reason, LiveStartMs = Math.Max(0, start), LiveEndMs = end, PathWav = path,

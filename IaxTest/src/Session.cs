@@ -20,7 +20,7 @@ public sealed partial class Session
     public const string ClientName = "AllStar Desktop";
     public static string ClientVersion { get; } = (typeof(Session).Assembly.GetName().Version ?? new Version(1, 0, 0)).ToString(3);
 
-    // The AllStarLink services (decision 7): settable so tests and runs point at the stand-ins.
+    // The AllStarLink services: settable so tests and runs point at the stand-ins.
     public static string AppAuthRequestUrl { get; set; } = "https://api.allstarlink.org/v1/appauth/request";
     public static string AppAuthPortalUrl { get; set; } = "https://www.allstarlink.org/portal";
     public static string RegisterUrl { get; set; } = "https://register.allstarlink.org/";

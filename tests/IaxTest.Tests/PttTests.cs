@@ -93,7 +93,7 @@ public sealed class PttTests : IDisposable
             await Task.Delay(1000);
             Assert.True(s.SpectrumIsMic);
             var raw = s.CurrentSpectrum.Raw;
-            Assert.InRange(DafSpectrum.BinHz(Array.IndexOf(raw, raw.Max())), 950, 1050);
+            Assert.InRange(SpectrumAnalyzer.BinHz(Array.IndexOf(raw, raw.Max())), 950, 1050);
             s.Ptt.GuiDown = false;
             await Until(() => !s.Keyed);
             Assert.InRange(s.LastTxRmsDb!.Value, -26.3, -25.7);

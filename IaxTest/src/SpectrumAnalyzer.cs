@@ -6,10 +6,10 @@
  */
 namespace IaxTest;
 
-public sealed class DafSpectrum
+public sealed class SpectrumAnalyzer
 {
     public const string FromDownlink = "rx";
-    public const string DayView = "bars";
+    public const string BarsView = "bars";
 
     public const int Bins = 160, Window = 512, Rate = 8000;
     public const double LowHz = 100, HighHz = 4000, FloorDb = -80, CeilDb = -10;
