@@ -321,15 +321,14 @@ public partial class App : System.Windows.Application
                 "AllStar Desktop", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes);
             if (answer != MessageBoxResult.Yes)
             { new AppSettings().Save(); StartupNotes.Add("First start: IaxDesk settings not imported (your choice)."); return; }
-            var theirSettings = AppSettings.LoadFrom(theirs);
-            if (theirSettings == null)
+            var cfg = AppSettings.LoadFrom(theirs);
+            if (cfg == null)
             {
                 new AppSettings().Save();
                 StartupNotes.Add($"First start: IaxDesk's settings file couldn't be read ({theirs}); started with defaults.");
                 MessageBox.Show("IaxDesk's settings file couldn't be read, so AllStar Desktop starts with default settings.", "AllStar Desktop", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            var cfg = theirSettings;
             // The imported settings become this program's settings file and so also act as the
             // "already asked" marker.
             cfg.Save();       // always, so no second question ever happens (even with nothing to copy)

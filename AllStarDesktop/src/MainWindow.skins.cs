@@ -160,7 +160,7 @@ public partial class MainWindow
         // Mini mode sizes differently for a face than for the classic strip.
         if (mini) SizeMini(next is not null);
         // Focus moves after layout, to the PTT of whichever layout now shows.
-        if (pttFocused) Dispatcher.BeginInvoke(new Action(() => (next is null ? PttButton : (UIElement)next.Ptt).Focus()));
+        if (pttFocused) Dispatcher.BeginInvoke(new Action(() => (next is null ? PttButton : next.Ptt).Focus()));
         if (save) Speak(Skins.NameOf(id) + " skin.", important: true);
     }
 
@@ -355,9 +355,9 @@ public partial class MainWindow
         bool connected = session.Connected;
         // True whenever the session has a profile and is in a call; that profile is shown,
         // otherwise the selected one, then the session's.
-        bool otherProfile = session.Profile is not null
+        bool inCall = session.Profile is not null
             && st is SessionState.Connected or SessionState.Connecting or SessionState.Closing;
-        var effective = otherProfile ? session.Profile
+        var effective = inCall ? session.Profile
             : ProfileBox.SelectedItem as NodeProfile ?? session.Profile;
 
         // Talking time: counted from the first screen refresh while connected.
@@ -450,7 +450,7 @@ public partial class MainWindow
         var profile = ProfileBox.SelectedItem as NodeProfile;
         // AppAuth labels the actions CONNECT and DISCONNECT, anything else LINK and UNLINK; the
         // enabled states copy the classic node buttons Refresh just set.
-        bool appAuth = (otherProfile ? session.Profile : profile) is { IsAppAuth: true };
+        bool appAuth = (inCall ? session.Profile : profile) is { IsAppAuth: true };
         f.SetActions(
             appAuth ? "CONNECT" : "LINK", appAuth ? "DISCONNECT" : "UNLINK",
             NodeConnectButton.IsEnabled, NodeMonitorButton.IsEnabled, NodeDisconnectButton.IsEnabled);

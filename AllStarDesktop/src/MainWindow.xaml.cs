@@ -436,7 +436,7 @@ public partial class MainWindow : System.Windows.Window
     private DateTime? levelCheckEndsAt;
 
     /// <summary>The RMS level (dB) a level check sets the mic gain toward.</summary>
-    private const double LevelTarget = -26.0;
+    private const double LevelTarget = ParrotScale.Target;
 
     /// <summary>
     /// Besides showing the note, it speaks it and snapshots the current report, so the report
@@ -527,8 +527,8 @@ public partial class MainWindow : System.Windows.Window
         DateTime ends = DateTime.Now.AddSeconds(11);
         countdown.Tick += (_, _) =>
         {
-            // Ceiling keeps the number from showing 0 early: 10.2 s left shows 10... wait, shows
-            // 11 down to 1, and at 0 the last label is left until the test moves on.
+            // Ceiling keeps the number from showing 0 early: it counts 11 down to 1, and at 0 the
+            // last label is left until the test moves on.
             int left = Math.Max(0, (int)Math.Ceiling((ends - DateTime.Now).TotalSeconds));
             if (left > 0) MicTestButton.Content = $"Talk... {left}";
         };
@@ -796,7 +796,7 @@ public partial class MainWindow : System.Windows.Window
         }
         else if (ctrl && e.Key == Key.K) { LevelCheck_Click(LevelCheckButton, new RoutedEventArgs()); e.Handled = true; }
         else if (ctrl && e.Key == Key.R) { ToggleRecording(); e.Handled = true; }
-        else if (ctrl && e.Key == Key.P) { (SkinActive ? face!.Ptt : (UIElement)PttButton).Focus(); e.Handled = true; }
+        else if (ctrl && e.Key == Key.P) { (SkinActive ? face!.Ptt : PttButton).Focus(); e.Handled = true; }
         else if (ctrl && e.Key == Key.G) { (SkinActive ? face!.MicGain : MicGainSlider).Focus(); e.Handled = true; }
     }
 
@@ -823,7 +823,7 @@ public partial class MainWindow : System.Windows.Window
         var tint = shown.IsNodeMode ? Pal.Green : shown.IsAppAuth ? Pal.B(180, 140, 255, 255) : Pal.Accent;
         // Not live: grey text and a faint border with no fill; live: the type's tint, with the
         // same tint at low alpha as background.
-        ModeText.Foreground = live ? tint : Pal.B(147, 164, 184, 255);
+        ModeText.Foreground = live ? tint : MutedBrush;
         ModeBadge.BorderBrush = live ? tint : Pal.B(147, 164, 184, 85);
         ModeBadge.Background = live ? Pal.B(tint.Color.R, tint.Color.G, tint.Color.B, 38) : System.Windows.Media.Brushes.Transparent;
         string desc = Session.ModeDescription(shown, live ? session.Target : "");
@@ -856,8 +856,7 @@ public partial class MainWindow : System.Windows.Window
             else parts.Add("No links reported.");
             if (session.LastTxRmsDb is double db)
             {
-                double roundedDb = db;
-                parts.Add($"Last transmission: {ParrotScale.Verdict(roundedDb)}, {roundedDb:0} dB.");
+                parts.Add($"Last transmission: {ParrotScale.Verdict(db)}, {db:0} dB.");
             }
             parts.Add("Mic gain " + DbLabel(MicGainSlider.Value) + ".");
         }
