@@ -307,12 +307,12 @@ public partial class MainWindow : System.Windows.Window
         { System.Windows.MessageBox.Show(this, "Add a node profile first (Setup).", "AllStar Desktop"); return; }
         // Node-mode and AppAuth profiles can call any node: use the node in the box, or
         // the profile's default (blank box), and carry it as a parameter.
-        await ConnectProfileAsync(p, p.CallsAnyNode ? AppAuthTarget(p) : null);
+        await ConnectProfileAsync(p, p.CallsAnyNode ? CallTarget(p) : null);
     }
 
     /// <summary>The node a node-mode or AppAuth profile should call: the box's number, else the profile's
     /// default.</summary>
-    private string AppAuthTarget(NodeProfile p) =>
+    private string CallTarget(NodeProfile p) =>
         NodeBoxValue.Length > 0 ? NodeBoxValue
         : new string((p.IsNodeMode ? p.DefaultTarget : p.Node).Where(char.IsDigit).ToArray());
 
@@ -1370,7 +1370,7 @@ public partial class MainWindow : System.Windows.Window
         UpdateModeBadge(st, otherProfile);
         var selected = ProfileBox.SelectedItem as NodeProfile;
         var caller = selected is { CallsAnyNode: true } ? selected : null;
-        string target = caller == null ? "" : AppAuthTarget(caller);
+        string target = caller == null ? "" : CallTarget(caller);
         // Retarget: the selected profile calls any node, the live call is such a call, and the box
         // or the profile default names a node other than the current target.
         bool retarget = caller != null && st == SessionState.Connected && session.CallsAnyNode && target.Length > 0 && target != session.Target;
