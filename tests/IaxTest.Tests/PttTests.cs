@@ -95,12 +95,12 @@ public sealed class PttTests : IDisposable
             var raw = s.CurrentSpectrum.Raw;
             Assert.InRange(SpectrumAnalyzer.BinHz(Array.IndexOf(raw, raw.Max())), 950, 1050);
             s.Ptt.GuiDown = false;
-            await Until(() => !s.Keyed);
+            await Until(() => Count(s, "TX  <<< unkeyed") == 1);   // the report is logged just after Keyed drops
+            Assert.False(s.Keyed);
             Assert.InRange(s.LastTxRmsDb!.Value, -26.3, -25.7);
             Assert.InRange(s.LastTxPeakDb, -23.3, -22.7);
             Assert.Equal("just right", s.LastTxVerdict);
             Assert.Equal(0, s.LastTxLimitedPct);
-            Assert.Equal(1, Count(s, "TX  <<< unkeyed"));
             Assert.Equal(0, Count(s, "TX timeout"));
 
             // The node parrots the transmission back: with full duplex off a press is refused.
@@ -123,8 +123,9 @@ public sealed class PttTests : IDisposable
             await Until(() => s.Keyed);
             await Until(() => Count(s, "TX timeout in 10 s") == 1, 1500);
             Assert.True(s.Keyed);
-            await Until(() => !s.Keyed, 11000);
-            Assert.InRange(s.LogLines.Count(l => l.Contains("TX  <<< unkeyed") && l.Contains("TX timeout")), 1, 1);
+            await Until(() => Count(s, "TX  <<< unkeyed") == 1, 11000);
+            Assert.False(s.Keyed);
+            Assert.Equal(1, s.LogLines.Count(l => l.Contains("TX  <<< unkeyed") && l.Contains("TX timeout")));
             await Until(() => s.PttPressed);
             await Task.Delay(300);
             Assert.False(s.Keyed);
@@ -134,7 +135,7 @@ public sealed class PttTests : IDisposable
             s.Ptt.GuiDown = true;
             await Until(() => s.Keyed);
             s.Ptt.GuiDown = false;
-            await Until(() => !s.Keyed);
+            await Until(() => Count(s, "TX  <<< unkeyed") == 2);
             Assert.Equal(1, s.LogLines.Count(l => l.Contains("TX  <<< unkeyed") && !l.Contains("TX timeout")));
         }
         finally { await s.DisconnectAsync(); }
