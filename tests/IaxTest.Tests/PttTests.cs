@@ -101,6 +101,7 @@ public sealed class PttTests : IDisposable
             Assert.InRange(s.LastTxPeakDb, -23.3, -22.7);
             Assert.Equal("just right", s.LastTxVerdict);
             Assert.Equal(0, s.LastTxLimitedPct);
+            Assert.Equal(1, Count(s, "TX  <<< unkeyed"));
             Assert.Equal(0, Count(s, "TX timeout"));
 
             // The node parrots the transmission back: with full duplex off a press is refused.
